@@ -1,0 +1,28 @@
+/*
+ * Declares the enumerations a session uses: its kind, interface language, live provider, audio
+ * channel, caption track, minutes state, scenario, and whose turn a line belongs to.
+ */
+using System.Text.Json;
+
+namespace ListenTranslate.Core;
+
+public enum SessionKind { Lesson, Meeting }
+
+public enum UiLanguage
+{
+    Chinese, English, TraditionalChinese, Japanese, Korean, Russian, French,
+    Spanish, Portuguese, German, Arabic, Vietnamese, Thai, Indonesian,
+    Malay, Turkish
+}
+
+public enum LiveProvider { Qwen, OpenAI }
+
+public enum MeetingChannel { System, Microphone, Classroom }
+
+public enum MeetingTrack { Original, Translation }
+
+public enum MinutesState { Pending, Generating, Ready, Failed }
+
+public enum Scenario { Class, InPerson, OnlineMeeting }
+
+public enum Turn { Theirs, Mine }
