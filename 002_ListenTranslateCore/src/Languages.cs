@@ -16,7 +16,7 @@ public sealed record TranslationLanguage(string Code, string Chinese, string Eng
     public string Name(UiLanguage language) => language switch
     {
         UiLanguage.TraditionalChinese => ChineseScript.ToTraditional(Chinese),
-        UiLanguage.SimplifiedChinese => Chinese,
+        UiLanguage.Chinese => Chinese,
         _ => English,
     };
     /// <summary>用于界面显示的名字。</summary>

@@ -46,15 +46,15 @@ public sealed record License(
         // the lt1 prefix are required, and an empty part decodes to an empty array that fails at a
         // later step.
         if (parts.Length != 3 || parts[0] != "lt1" || Base64Url(parts[1]) is not { } payload || Base64Url(parts[2]) is not { } signature)
-            throw new LicenseException(LicenseProblem.Malformed);
+            throw new LicenseException(LicenseProblem.Untrusted);
         // The signature covers the prefix and payload exactly as received, and it is checked
         // before parsing, so unsigned JSON never reaches Read.
         if (!Signed(publicKeySpki, Encoding.UTF8.GetBytes(parts[0] + '.' + parts[1]), signature))
-            throw new LicenseException(LicenseProblem.BadSignature);
-        var read = Read(token, payload) ?? throw new LicenseException(LicenseProblem.Malformed);
+            throw new LicenseException(LicenseProblem.Untrusted);
+        var read = Read(token, payload) ?? throw new LicenseException(LicenseProblem.Untrusted);
         // The caller's device is lowercased to match DeviceHash's hex output. The platform must
         // match exactly, case included.
-        if (read.Device != (device ?? "").ToLowerInvariant() || read.Platform != platform) throw new LicenseException(LicenseProblem.OtherDevice);
+        if (read.Device != (device ?? "").ToLowerInvariant() || read.Platform != platform) throw new LicenseException(LicenseProblem.FromAnotherDevice);
         // Only until and exp are enforced here, so a licence past chk still verifies; callers use
         // NeedsCheck for that.
         if (!read.IsUsable(now ?? DateTimeOffset.UtcNow)) throw new LicenseException(LicenseProblem.Expired);
@@ -89,7 +89,7 @@ public sealed record License(
             using var json = JsonDocument.Parse(payload);
             var root = json.RootElement;
             // The version must be the integer 1, and every required field must be present. Any
-            // miss returns null, which Verify reports as Malformed.
+            // miss returns null, which Verify reports as Untrusted.
             if (root.ValueKind != JsonValueKind.Object || JsonFields.Child(root, "v") is not { ValueKind: JsonValueKind.Number } v || !v.TryGetInt32(out var version) || version != 1) return null;
             if (JsonFields.String(root, "lid") is not { } id || JsonFields.String(root, "hint") is not { } hint
                 || JsonFields.String(root, "dev") is not { } device || JsonFields.String(root, "plt") is not { } platform) return null;

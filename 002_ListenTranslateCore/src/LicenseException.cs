@@ -28,4 +28,6 @@ public sealed class LicenseException : Exception
 {
     /// <summary>失败原因。</summary>
     public LicenseProblem Problem { get; }
+
+    public LicenseException(LicenseProblem problem) : base(problem.ToString()) => Problem = problem;
 }

@@ -37,12 +37,12 @@ public sealed record MeetingEntry
     public int? Speaker { get; set; }
 
     /// <summary>
-    /// With no LanguageCode, the original track reads "auto", a translation on the User channel
+    /// With no LanguageCode, the original track reads "auto", a translation on the Microphone channel
     /// reads "zh" and any other translation reads "en".
     /// </summary>
     [JsonIgnore]
     public string EffectiveLanguage => LanguageCode
-        ?? (Track == MeetingTrack.Original ? "auto" : Channel == MeetingChannel.User ? "zh" : "en");
+        ?? (Track == MeetingTrack.Original ? "auto" : Channel == MeetingChannel.Microphone ? "zh" : "en");
     [JsonIgnore]
     public string Label => LabelIn(Localizer.Language);
 
@@ -155,7 +155,7 @@ public sealed class MeetingDocument
     {
         if (!string.IsNullOrWhiteSpace(title)) return title.Trim();
         return now.ToString("yyyy-MM-dd HH:mm", CultureInfo.InvariantCulture) + " "
-            + Localizer.In(language, kind == SessionKind.Classroom ? "课堂" : "会议");
+            + Localizer.In(language, kind == SessionKind.Lesson ? "课堂" : "会议");
     }
     UiLanguage documentLanguage;
     public UiLanguage DocumentLanguage
@@ -297,7 +297,7 @@ public sealed class MeetingDocument
             .ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture)
             ?? Localizer.In(DocumentLanguage, "进行中")) + "\n\n"
         + (Recovered ? Localizer.In(DocumentLanguage, "应用退出或中断后恢复；末尾可能不完整。") + "\n\n" : "")
-        + "## " + Localizer.In(DocumentLanguage, EffectiveKind == SessionKind.Classroom ? "课堂笔记" : "会议纪要")
+        + "## " + Localizer.In(DocumentLanguage, EffectiveKind == SessionKind.Lesson ? "课堂笔记" : "会议纪要")
         + "\n\n" + (Minutes ?? Localizer.In(DocumentLanguage, "尚未生成，可在听译中查看或重试。")) + "\n\n## "
         + Localizer.In(DocumentLanguage, "全部原文与译文")
         + "\n\n" + (Entries.Any(x => x.Speaker.HasValue)

@@ -1,5 +1,5 @@
 /*
- * Declares the enumerations a session uses: its kind, interface language, live provider, audio
+ * Declares the enumerations a session uses: its kind, live provider, audio
  * channel, caption track, minutes state, scenario, and whose turn a line belongs to.
  */
 using System.Text.Json;
@@ -7,13 +7,6 @@ using System.Text.Json;
 namespace ListenTranslate.Core;
 
 public enum SessionKind { Lesson, Meeting }
-
-public enum UiLanguage
-{
-    Chinese, English, TraditionalChinese, Japanese, Korean, Russian, French,
-    Spanish, Portuguese, German, Arabic, Vietnamese, Thai, Indonesian,
-    Malay, Turkish
-}
 
 public enum LiveProvider { Qwen, OpenAI }
 

@@ -13,7 +13,7 @@ namespace ListenTranslate.Core;
 
 public enum LaneState
 {
-    Ready, Connecting, Listening, Speaking, Finishing, Paused, Disconnected,
+    Idle, Connecting, Listening, Speaking, Finishing, Paused, Disconnected,
     NeedsPermission, DeviceProblem, Error
 }
 

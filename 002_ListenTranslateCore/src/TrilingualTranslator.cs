@@ -1,5 +1,5 @@
 /*
- * Declares caption capture sources and a Traditional Chinese conversion contract.
+ * Declares caption capture sources.
  */
 using System.Net.Http.Headers;
 using System.Net.WebSockets;
@@ -8,8 +8,3 @@ using System.Text.Json;
 namespace ListenTranslate.Core;
 
 public enum CaptionInput { System, Microphone }
-
-public interface IChineseConverter
-{
-    string ToTraditional(string text);
-}
