@@ -63,18 +63,18 @@ public sealed class AppSettings : SessionPreferences
     public static string Folder => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "听译");
     public static string MeetingsFolder => Path.Combine(Folder, "会议记录");
     /// <summary>
-    /// Every live provider other than QwenRealtime shares the OpenAI key file.
+    /// Every live provider other than Qwen shares the OpenAI key file.
     /// </summary>
     public static string LiveKeyFile(TranslationConfiguration config)
-        => config.LiveProvider == LiveProvider.QwenRealtime ? QwenKeyFile : OpenAIKeyFile;
+        => config.LiveProvider == LiveProvider.Qwen ? QwenKeyFile : OpenAIKeyFile;
     /// <summary>
-    /// For example, OpenAICompatible maps to the compatible key file, while any provider not listed
+    /// For example, Compatible maps to the compatible key file, while any provider not listed
     /// falls back to the Qwen file.
     /// </summary>
     public static string NotesKeyFile(TranslationConfiguration config) => config.NotesProvider switch
     {
-        NotesProvider.OpenAIOfficial => OpenAIKeyFile,
-        NotesProvider.OpenAICompatible => CompatibleKeyFile,
+        NotesProvider.OpenAI => OpenAIKeyFile,
+        NotesProvider.Compatible => CompatibleKeyFile,
         _ => QwenKeyFile
     };
     /// <summary>

@@ -5,6 +5,7 @@
  * out. The class also reports the default endpoint and reads microphone consent from the per-user
  * registry.
  */
+using System.IO;
 using NAudio.CoreAudioApi;
 
 namespace ListenTranslate.Windows;

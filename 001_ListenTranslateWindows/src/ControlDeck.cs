@@ -90,20 +90,20 @@ internal sealed class ControlDeck : Border
         var outgoing = shell.Outgoing;
         var state = incoming.State;
         var live = Settings.EffectiveScenario == Scenario.InPerson;
-        var owned = incoming.Phase is LanePhase.Starting or LanePhase.Active;
-        // Example: the incoming lane is Active but not in the Starting or Active phase, and the
+        var owned = incoming.Phase is LanePhase.Connecting or LanePhase.Listening;
+        // Example: the incoming lane is Active but not in the Connecting or Listening phase, and the
         // outgoing lane is inactive; the second clause makes idle true.
         var idle = !(incoming.Active || outgoing.Active) || (!owned && !outgoing.Active);
 
         var status = state switch
         {
-            LaneState.Off => Localizer.T("未在收听"),
+            LaneState.Idle => Localizer.T("未在收听"),
             LaneState.Paused => Localizer.T("已暂停"),
             _ => StatusPill.Label(state),
         };
-        // The time shows only while Live or Paused and above zero. 75 minutes gives "1:15:00" and
+        // The time shows only while Listening or Paused and above zero. 75 minutes gives "1:15:00" and
         // 90 seconds gives "01:30".
-        var elapsed = state is LaneState.Live or LaneState.Paused && shell.Elapsed > TimeSpan.Zero
+        var elapsed = state is LaneState.Listening or LaneState.Paused && shell.Elapsed > TimeSpan.Zero
             ? shell.Elapsed.TotalHours >= 1 ? shell.Elapsed.ToString(@"h\:mm\:ss") : shell.Elapsed.ToString(@"mm\:ss")
             : null;
         var (source, detail) = ListenSource();
@@ -118,7 +118,7 @@ internal sealed class ControlDeck : Border
             if (owned)
             {
                 adjacent.Add(new DeckLane.Action(
-                    incoming.Phase == LanePhase.Starting ? Localizer.T("取消") : Localizer.T("暂停"),
+                    incoming.Phase == LanePhase.Connecting ? Localizer.T("取消") : Localizer.T("暂停"),
                     "\uE769", "Ctrl+L", false, () => shell.ToggleListenAsync(), true));
             }
             else if (outgoing.Capturing)
@@ -132,34 +132,34 @@ internal sealed class ControlDeck : Border
                     Localizer.T("轮次|对方说"), "\uE7F5", "Ctrl+L", true, () => shell.StartAsync(incoming), true));
             }
         }
-        else if (owned || state is LaneState.Stopping)
+        else if (owned || state is LaneState.Finishing)
         {
             // While stopping, the action keeps its closing label, and its last argument turns
             // false so it matches the stopping state.
-            var label = incoming.Phase == LanePhase.Starting ? Localizer.T("取消")
-                : state is LaneState.Stopping ? Localizer.T("正在收尾")
+            var label = incoming.Phase == LanePhase.Connecting ? Localizer.T("取消")
+                : state is LaneState.Finishing ? Localizer.T("正在收尾")
                 : Localizer.T("暂停");
-            adjacent.Add(new DeckLane.Action(label, incoming.Phase == LanePhase.Starting ? "\uE711" : "\uE769",
-                "Ctrl+L", false, () => shell.ToggleListenAsync(), state is not LaneState.Stopping && !shell.Ending));
+            adjacent.Add(new DeckLane.Action(label, incoming.Phase == LanePhase.Connecting ? "\uE711" : "\uE769",
+                "Ctrl+L", false, () => shell.ToggleListenAsync(), state is not LaneState.Finishing && !shell.Ending));
         }
         else
         {
-            // Reconnecting is tested before the general problem check, so it keeps its own label
+            // Disconnected is tested before the general problem check, so it keeps its own label
             // even if IsProblem also counts it.
-            var label = state == LaneState.Reconnecting ? Localizer.T("重新连接")
+            var label = state == LaneState.Disconnected ? Localizer.T("重新连接")
                 : LaneStates.IsProblem(state) ? Localizer.T("重试")
                 : state == LaneState.Paused ? Localizer.T("继续听译")
                 : Localizer.T("开始听译");
             adjacent.Add(new DeckLane.Action(label, LaneStates.IsProblem(state) ? "\uE72C" : "\uE768", "Ctrl+L", idle, () => shell.ToggleListenAsync(), !shell.Ending && !shell.Quitting));
         }
 
-        // The level is passed only in the Live state and is null otherwise.
+        // The level is passed only in the Listening state and is null otherwise.
         listen.Show(new DeckLane.Model(
             live ? Localizer.T("对方说") : Localizer.T("收听"),
             status,
             LaneStates.IsProblem(state),
             elapsed,
-            state == LaneState.Live ? incoming.Level : null,
+            state == LaneState.Listening ? incoming.Level : null,
             source,
             detail,
             false,
@@ -179,7 +179,7 @@ internal sealed class ControlDeck : Border
             return (Localizer.T("麦克风 · {0}", mic), mic);
         }
 
-        var meeting = Settings.EffectiveScenario == Scenario.Meeting;
+        var meeting = Settings.EffectiveScenario == Scenario.OnlineMeeting;
         var qualifier = meeting ? Localizer.T("会议声音") : Localizer.T("电脑声音");
         if (Settings.SpeakersId == "all-physical-speakers")
         {
@@ -197,23 +197,23 @@ internal sealed class ControlDeck : Border
         var state = outgoing.State;
         var scenario = Settings.EffectiveScenario;
         var inPerson = scenario == Scenario.InPerson;
-        var owned = outgoing.Phase is LanePhase.Starting or LanePhase.Active;
+        var owned = outgoing.Phase is LanePhase.Connecting or LanePhase.Listening;
         // A virtual microphone is requested only in the meeting scenario, once device lists exist,
         // and when the configured output id matches no virtual device.
-        var needsVirtual = scenario == Scenario.Meeting
+        var needsVirtual = scenario == Scenario.OnlineMeeting
             && choices?.Virtual.Find(x => x.Id == Settings.OutputId)?.Name is null
             && choices is not null;
 
         var status = state switch
         {
-            LaneState.Off or LaneState.Paused => Localizer.T("麦克风已关闭"),
-            LaneState.Capturing => Localizer.T("麦克风采集中"),
+            LaneState.Idle or LaneState.Paused => Localizer.T("麦克风已关闭"),
+            LaneState.Speaking => Localizer.T("麦克风采集中"),
             LaneState.Connecting => Localizer.T("正在连接，麦克风尚未送出"),
             _ => StatusPill.Label(state),
         };
         // Meetings send speech to the virtual device chosen by OutputId, and other scenarios send
         // it to the speaker chosen by InPersonOutputId. A missing name shows as a dash.
-        var outputName = scenario == Scenario.Meeting
+        var outputName = scenario == Scenario.OnlineMeeting
             ? choices?.Virtual.Find(x => x.Id == Settings.OutputId)?.Name
             : choices?.Speakers.Find(x => x.Id == Settings.InPersonOutputId)?.Name;
         var direction = Languages.Name(Settings.Configuration.SpeechLanguage);
@@ -254,7 +254,7 @@ internal sealed class ControlDeck : Border
         {
             primary = new DeckLane.Action(Localizer.T("立即静音"), "\uE74F", "Ctrl+.", false, () => shell.MuteAsync(), true);
             optional.Add(new DeckLane.Action(
-                outgoing.Phase == LanePhase.Starting ? Localizer.T("取消") : Localizer.T("结束发言"),
+                outgoing.Phase == LanePhase.Connecting ? Localizer.T("取消") : Localizer.T("结束发言"),
                 "\uE71A", "Ctrl+Shift+L", false, () => shell.ToggleSpeakAsync(), true));
         }
         else
@@ -262,15 +262,15 @@ internal sealed class ControlDeck : Border
             var incomingLive = incoming.Active || outgoing.Active;
             var label = state switch
             {
-                LaneState.Reconnecting => Localizer.T("重新连接"),
-                LaneState.Stopping => Localizer.T("正在播完"),
+                LaneState.Disconnected => Localizer.T("重新连接"),
+                LaneState.Finishing => Localizer.T("正在播完"),
                 _ when LaneStates.IsProblem(state) => Localizer.T("重试"),
                 _ when !inPerson => Localizer.T("开始发言"),
                 _ => Localizer.T("轮次|我说"),
             };
             // Example: in person with both lanes inactive, startTurn is true and the shortcut is
             // Ctrl+Shift+L. Once either lane is active, the shortcut becomes Ctrl+T.
-            var startTurn = incoming.Phase == LanePhase.Active || (inPerson && !incomingLive);
+            var startTurn = incoming.Phase == LanePhase.Listening || (inPerson && !incomingLive);
             optional.Add(new DeckLane.Action(
                 label,
                 LaneStates.IsProblem(state) ? "\uE72C" : "\uE720",
@@ -289,7 +289,7 @@ internal sealed class ControlDeck : Border
                         shell.ToggleSpeakAsync();
                     }
                 },
-                state is not LaneState.Stopping && !shell.Ending && !shell.Quitting));
+                state is not LaneState.Finishing && !shell.Ending && !shell.Quitting));
         }
 
         speak.Show(new DeckLane.Model(
@@ -297,7 +297,7 @@ internal sealed class ControlDeck : Border
             status,
             LaneStates.IsProblem(state),
             null,
-            state == LaneState.Capturing ? outgoing.Level : null,
+            state == LaneState.Speaking ? outgoing.Level : null,
             detail,
             fit,
             needsVirtual,
@@ -315,9 +315,9 @@ internal sealed class ControlDeck : Border
     /// </summary>
     private void Arrange()
     {
-        // Despite its name, this flag is false only in the Live scenario, where just the listen
+        // Despite its name, this flag is false only in the Class scenario, where just the listen
         // lane is placed.
-        var sideBySide = Settings.EffectiveScenario != Scenario.Live;
+        var sideBySide = Settings.EffectiveScenario != Scenario.Class;
         // Width available inside padding and border.
         var width = ActualWidth - Padding.Left - Padding.Right - BorderThickness.Left - BorderThickness.Right;
         if (width <= 0)

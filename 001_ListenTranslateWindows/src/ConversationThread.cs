@@ -280,7 +280,7 @@ internal sealed class ThreadEntry : Grid
 
         // The original always belongs to the speaker's own track; the shown
         // line takes its track from whether it is the translation.
-        Make(original, () => item?.Segment.Original, MeetingTrack.Mine, inspect);
+        Make(original, () => item?.Segment.Original, MeetingTrack.Original, inspect);
         Make(translation, () => item?.Segment.DisplayLine, null, inspect);
     }
 
@@ -459,13 +459,13 @@ internal sealed class ThreadEntry : Grid
         AutomationProperties.SetHelpText(text, help);
         text.MouseLeftButtonUp += (_, e) =>
         {
-            // With no fixed track, the track is Them when the clicked line is the translation and
-            // Mine otherwise; an empty or missing line does nothing, but the click is still marked
+            // With no fixed track, the track is Translation when the clicked line is the translation and
+            // Original otherwise; an empty or missing line does nothing, but the click is still marked
             // handled.
             if (this.item is { } it && line() is { Text.Length: > 0 } value)
                 inspect(it, value,
                         fixedTrack ?? (ReferenceEquals(value, it.Segment.Translation)
-                                       ? MeetingTrack.Them : MeetingTrack.Mine));
+                                       ? MeetingTrack.Translation : MeetingTrack.Original));
             e.Handled = true;
         };
         text.KeyDown += (_, e) =>
@@ -476,7 +476,7 @@ internal sealed class ThreadEntry : Grid
             {
                 if (this.item is { } it && line() is { Text.Length: > 0 } value)
                     inspect(it, value, fixedTrack ?? (ReferenceEquals(value, it.Segment.Translation)
-                        ? MeetingTrack.Them : MeetingTrack.Mine));
+                        ? MeetingTrack.Translation : MeetingTrack.Original));
                 e.Handled = true;
             }
         };

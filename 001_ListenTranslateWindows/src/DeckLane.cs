@@ -226,10 +226,10 @@ internal sealed class DeckLane : Grid
     // Keyed on both because a theme flip re-colours the same state and the old freeze would outlive it.
     private void ShowGlyph(Model value)
     {
-        // Listening and Recognizing count as recognising, and Starting and Switching as running;
+        // Listening and Speaking count as recognising, and Connecting and Finishing as running;
         // every other state is neither.
-        var recognising = value.State is LaneState.Listening or LaneState.Recognizing;
-        var running = value.State is LaneState.Starting or LaneState.Switching;
+        var recognising = value.State is LaneState.Listening or LaneState.Speaking;
+        var running = value.State is LaneState.Connecting or LaneState.Finishing;
         var key = $"{value.State}|{Theme.Version}";
         // An unchanged key returns here, so repeated polls neither restart the spinner nor restart
         // the ring animation.
@@ -244,13 +244,13 @@ internal sealed class DeckLane : Grid
         // Motion on the old content is stopped before it is replaced.
         Motion.Stop(mark.Content);
         // Running shows a spinner. Otherwise Problem shows the warning icon. Otherwise LiveGlyph
-        // is shown when recognising, when the state is Off, or when both glyphs are equal, and
-        // OffGlyph is shown in every other case; for example, Off shows LiveGlyph in barSecondary.
+        // is shown when recognising, when the state is Idle, or when both glyphs are equal, and
+        // OffGlyph is shown in every other case; for example, Idle shows LiveGlyph in barSecondary.
         mark.Content = running
             ? (System.Windows.FrameworkElement)Motion.Spinner("barText", 16)
             : (value.Problem
                 ? Ui.Icon("\uE7BA", 15, "warning")
-                : Ui.Icon(recognising || value.State == LaneState.Off || value.LiveGlyph == value.OffGlyph
+                : Ui.Icon(recognising || value.State == LaneState.Idle || value.LiveGlyph == value.OffGlyph
                     ? value.LiveGlyph : value.OffGlyph, 15, recognising ? tint : "barSecondary"));
         // The live-state ring breathes; the running ring is the spinner. Reduced motion holds a steady ring.
         ring.BeginAnimation(OpacityProperty, recognising && !Theme.ReduceMotion

@@ -158,9 +158,9 @@ sealed class FloatingCaptions : Window
     AppSettings Settings => shell.Settings;
     // Live under the dual-lane speech+caption arrangement: the incoming
     // caption lane owns the panel unless only the user is speaking.
-    TranslationLane CurrentLane => Settings.EffectiveScenario == Scenario.SpeechAndCaption
+    TranslationLane CurrentLane => Settings.EffectiveScenario == Scenario.InPerson
         && (shell.Outgoing.Capturing || !shell.Incoming.Capturing
-            && shell.LastTurn == Turn.User)
+            && shell.LastTurn == Turn.Mine)
         ? shell.Outgoing : shell.Incoming;
     /// <summary>
     /// While locked, the hover bar stays hidden, dragging and learning are refused, and the window
@@ -647,7 +647,7 @@ sealed class FloatingCaptions : Window
         var outgoing = transcript == shell.Outgoing.Transcript;
         var configuration = Settings.Configuration;
         return VocabularySelection.Capture(transcript, caption,
-            original ? MeetingTrack.Source : MeetingTrack.Target,
+            original ? MeetingTrack.Original : MeetingTrack.Translation,
             shell.Meetings.Active?.Id,
             original
                 ? (outgoing ? configuration.OutgoingSource : configuration.IncomingSource)
@@ -816,7 +816,7 @@ sealed class FloatingCaptions : Window
             line == null ? "" : ChineseScript.Display(line.Text, LanguageOf(line, isOriginal), traditional);
         var mode = Settings.FloatingMode;
         var size = Settings.FloatingFontSize;
-        var live = lane.Phase == LanePhase.Translating;
+        var live = lane.Phase == LanePhase.Listening;
         // Signature of every input to the paint: form, mode, size, script, languages, the
         // transcript object's identity hash and revision, live state, UI language and theme
         // version. Matching the last one means nothing visible changed.

@@ -6,6 +6,8 @@
  * Permission and Lock. Next equals Forward in left-to-right layouts and Back in right-to-left
  * ones.
  */
+using ListenTranslate.Core;
+
 namespace ListenTranslate.Windows;
 
 /// <summary>

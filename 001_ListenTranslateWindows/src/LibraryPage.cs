@@ -261,7 +261,7 @@ internal sealed class LibraryPage : Grid
     {
         // Example: with the flagged filter (3), a meeting whose Bookmarks is null or empty is
         // excluded before the query is even checked.
-        var included = filter.Selected switch { 1 => meeting.EffectiveKind == SessionKind.Class, 2 => meeting.EffectiveKind == SessionKind.Meeting, 3 => meeting.Bookmarks is { Count: > 0 }, _ => true };
+        var included = filter.Selected switch { 1 => meeting.EffectiveKind == SessionKind.Lesson, 2 => meeting.EffectiveKind == SessionKind.Meeting, 3 => meeting.Bookmarks is { Count: > 0 }, _ => true };
         if (!included) return false;
         if (Query.Length == 0) return true;
         // The query is matched ordinally and case-insensitively against the title, then the notes,
@@ -353,7 +353,7 @@ internal sealed class LibraryPage : Grid
     }
 
     private static string Kind(MeetingDocument meeting) =>
-        meeting.EffectiveKind == SessionKind.Class ? Localizer.T("课堂") : Localizer.T("会议");
+        meeting.EffectiveKind == SessionKind.Lesson ? Localizer.T("课堂") : Localizer.T("会议");
 
     private void RenderDetail(MeetingDocument? meeting)
     {
@@ -385,7 +385,7 @@ internal sealed class LibraryPage : Grid
             warning.Text = Store.Error ?? (meeting.Recovered ? Localizer.T("此记录在应用中断后恢复，末尾可能不完整。") : "");
             warning.Visibility = warning.Text.Length == 0 ? Visibility.Collapsed : Visibility.Visible;
             var bookmarks = meeting.Bookmarks?.Count ?? 0;
-            tabs.Option(0).Content = meeting.EffectiveKind == SessionKind.Class ? Localizer.T("课堂笔记") : Localizer.T("会议纪要");
+            tabs.Option(0).Content = meeting.EffectiveKind == SessionKind.Lesson ? Localizer.T("课堂笔记") : Localizer.T("会议纪要");
             tabs.Option(1).Content = Localizer.T("全文 · {0} 段", meeting.Entries.Count);
             tabs.Option(2).Content = Localizer.T("已标记 · {0}", bookmarks);
             // The live meeting stays appendable, so it cannot be recycled.
@@ -495,7 +495,7 @@ internal sealed class LibraryPage : Grid
         // margin of 18 with an indent of -18, so the bullet hangs and wrapped lines align with the
         // text.
         var heading = block.Kind == NotesBlockKind.Heading;
-        var item = block.Kind == NotesBlockKind.Item;
+        var item = block.Kind == NotesBlockKind.Bullet;
         var paragraph = new Paragraph { FontSize = heading ? 18 : 14, FontWeight = heading ? FontWeights.SemiBold : FontWeights.Normal, Margin = new Thickness(item ? 18 : 0, heading && document.Blocks.Count > 0 ? 18 : 0, 0, heading ? 10 : 9), TextIndent = item ? -18 : 0, LineHeight = heading ? 27 : 24 };
         if (item) paragraph.Inlines.Add(Run("•  ", "listen"));
         var text = NotesMath.Readable(block.Text);
@@ -545,21 +545,21 @@ internal sealed class LibraryPage : Grid
             var header = new Paragraph { Margin = new Thickness(0, 10, 0, 2), FontSize = 11 };
             // Zero-padded to six digits, for example R000042.
             header.Inlines.Add(Run($"R{serial:D6} · {MeetingDocument.Clock(entry.Time)} · ", "textTertiary"));
-            // Output, Room and otherwise Input choose the label; only Input uses the "speak"
+            // System, Classroom and otherwise Microphone choose the label; only Microphone uses the "speak"
             // brush.
-            header.Inlines.Add(Run(entry.Channel == MeetingChannel.Output ? Localizer.T("电脑声音") : entry.Channel == MeetingChannel.Room ? Localizer.T("现场") : Localizer.T("我"), entry.Channel == MeetingChannel.Input ? "speak" : "textSecondary"));
+            header.Inlines.Add(Run(entry.Channel == MeetingChannel.System ? Localizer.T("电脑声音") : entry.Channel == MeetingChannel.Classroom ? Localizer.T("现场") : Localizer.T("我"), entry.Channel == MeetingChannel.Microphone ? "speak" : "textSecondary"));
             if (entry.Speaker is { } speaker)
             {
                 var badge = Ui.Styled(new Border { Child = new TextBlock { Text = Localizer.T("说话人 {0}", speaker), FontSize = 10 }, Margin = new Thickness(6, 0, 0, -3) }, "Chip");
                 ((TextBlock)badge.Child!).SetResourceReference(TextBlock.ForegroundProperty, "textSecondary");
                 header.Inlines.Add(new InlineUIContainer(badge) { BaselineAlignment = BaselineAlignment.Center });
             }
-            header.Inlines.Add(Run(" · " + (entry.Track == MeetingTrack.Source ? Localizer.T("原文") : Localizer.T("译文")) + " · " + ListenTranslate.Core.Languages.Name(entry.EffectiveLanguage), "textTertiary"));
+            header.Inlines.Add(Run(" · " + (entry.Track == MeetingTrack.Original ? Localizer.T("原文") : Localizer.T("译文")) + " · " + ListenTranslate.Core.Languages.Name(entry.EffectiveLanguage), "textTertiary"));
             document.Blocks.Add(header);
 
             var paragraph = new Paragraph(){Margin=new Thickness(0,0,0,2),FlowDirection=Ui.Direction(entry.EffectiveLanguage),FontFamily=Theme.CaptionFont(entry.EffectiveLanguage)};
             // Source text is drawn in the secondary colour and the translation in the primary one.
-            Highlight(paragraph, entry.Text, entry.Track == MeetingTrack.Source ? "textSecondary" : "textPrimary");
+            Highlight(paragraph, entry.Text, entry.Track == MeetingTrack.Original ? "textSecondary" : "textPrimary");
             document.Blocks.Add(paragraph);
             // Flags an entry that was interrupted or never finalised.
             if (entry.Interrupted || !entry.IsFinal) Add(document, Localizer.T("此段可能不完整"), 11, "warning");

@@ -114,7 +114,7 @@ sealed class LivePage : Grid
         // that produced it: the outgoing lane for the user's own items, the incoming lane
         // otherwise. The caption language is the item's source language on the original track and
         // its target language on the translation track.
-        thread = new(shell, (item, line, track) =>
+        thread = new((item, line, track) =>
         {
             var view = item.Mine ? shell.Outgoing.Transcript : shell.Incoming.Transcript;
             string caption = track is MeetingTrack.Original ? item.SourceLanguage : item.TargetLanguage;
@@ -496,7 +496,7 @@ sealed class LivePage : Grid
             // speakers for face-to-face, virtual devices for the others.
             Edit(() =>
             {
-                if (Settings.EffectiveScenario == Scenario.Conversation) Settings.InPersonOutputId = choice.Id;
+                if (Settings.EffectiveScenario == Scenario.InPerson) Settings.InPersonOutputId = choice.Id;
                 else Settings.OutputId = choice.Id;
             });
         };
@@ -519,7 +519,7 @@ sealed class LivePage : Grid
     void BuildInspectorBody()
     {
         Scenario scene = Settings.EffectiveScenario;
-        var speaking = scene is not Scenario.Lecture;
+        var speaking = scene is not Scenario.Class;
         // The same control instances are reused on each rebuild, and a WPF element can have only
         // one parent, so each is removed from the row panel it was last placed in before the body
         // is cleared.
@@ -528,23 +528,23 @@ sealed class LivePage : Grid
         inspectorBody.Children.Clear();
         inspectorBody.Width = 380;
         inspectorBody.Children.Add(Ui.Spaced(Ui.Text(Localizer.T("音频"), "type.headline"), bottom: 12));
-        Section(scene is Scenario.Conversation ? Localizer.T("对方说") : Localizer.T("收听"));
+        Section(scene is Scenario.InPerson ? Localizer.T("对方说") : Localizer.T("收听"));
         // Lectures have no speaking section, so the listening section alone offers the microphone
         // or system audio choice.
-        if (scene is Scenario.Lecture) Row(Localizer.T("来源"), inspectorSource!);
+        if (scene is Scenario.Class) Row(Localizer.T("来源"), inspectorSource!);
         // The microphone appears under listening when captions come from it, and otherwise under
         // speaking at the line marked below, so it is never listed twice.
         if (Settings.CaptionInput == CaptionInput.Microphone) Row(Localizer.T("麦克风"), microphone);
         else Row(Localizer.T("来源"), systemSource);
         if (speaking)
         {
-            Section(scene is Scenario.Conversation ? Localizer.T("我说") : Localizer.T("发言"));
+            Section(scene is Scenario.InPerson ? Localizer.T("我说") : Localizer.T("发言"));
             Row(Localizer.T("我说的语言"), speakSource);
             Row(Localizer.T("对方听到"), speakTarget);
             if (Settings.CaptionInput != CaptionInput.Microphone) Row(Localizer.T("麦克风"), microphone);
             // In meetings the output is where translated speech is sent into the meeting; in
             // face-to-face it is the speaker that plays it.
-            Row(scene is Scenario.Meeting ? Localizer.T("送入会议") : Localizer.T("播放到"), output);
+            Row(scene is Scenario.OnlineMeeting ? Localizer.T("送入会议") : Localizer.T("播放到"), output);
             Row(Localizer.T("声音"), voice!);
             guidance.Margin = new(0, 6, 0, 0);
             inspectorBody.Children.Add(guidance);
@@ -605,7 +605,7 @@ sealed class LivePage : Grid
             Fill(speakSource, configuration.SourceChoices, configuration.OutgoingSource);
             Fill(speakTarget, configuration.SpeechChoices, configuration.SpeechLanguage);
             listenSource.ToolTip = configuration.SourceChoices.Count > 1 ? Localizer.T("对方说的语言")
-                : configuration.LiveProvider == LiveProvider.OpenAi ? Localizer.T("OpenAI 翻译模型会自动识别说话语言。")
+                : configuration.LiveProvider == LiveProvider.OpenAI ? Localizer.T("OpenAI 翻译模型会自动识别说话语言。")
                 : Localizer.T("Qwen 3.8 自动识别输入语言；要固定语言请在设置中选 Qwen 3.5。");
         }
         finally { syncing = false; }
@@ -639,7 +639,7 @@ sealed class LivePage : Grid
             microphone.SelectedItem = choices.Microphones.Find(x => x.Id == Settings.MicrophoneId);
             systemSource.ItemsSource = choices.System;
             systemSource.SelectedItem = choices.System.Find(x => x.Id == Settings.SpeakersId) ?? choices.System.FirstOrDefault();
-            bool inPerson = Settings.EffectiveScenario is Scenario.Conversation;
+            bool inPerson = Settings.EffectiveScenario is Scenario.InPerson;
             var outputs = inPerson ? choices.Speakers : choices.Virtual;
             output.ItemsSource = outputs;
             output.SelectedItem = outputs.Find(x => x.Id == (inPerson ? Settings.InPersonOutputId : Settings.OutputId));
@@ -765,16 +765,16 @@ sealed class LivePage : Grid
     /// </summary>
     internal static string ScenarioName(Scenario scene) => scene switch
     {
-        Scenario.Lecture => Localizer.T("课堂 / 线下会议"),
-        Scenario.Conversation => Localizer.T("面对面"),
-        Scenario.Meeting => Localizer.T("线上会议"),
+        Scenario.Class => Localizer.T("课堂 / 线下会议"),
+        Scenario.InPerson => Localizer.T("面对面"),
+        Scenario.OnlineMeeting => Localizer.T("线上会议"),
         _ => Localizer.T("课堂 / 线下会议")
     };
 
     static string ScenarioSummary(Scenario scene) => scene switch
     {
-        Scenario.Conversation => Localizer.T("轮流说：对方的话变成你的字幕，你的话译成对方的语言播放出来。"),
-        Scenario.Meeting => Localizer.T("会议声音变成你的字幕；轮到你发言时，你的话会译好送进会议。"),
+        Scenario.InPerson => Localizer.T("轮流说：对方的话变成你的字幕，你的话译成对方的语言播放出来。"),
+        Scenario.OnlineMeeting => Localizer.T("会议声音变成你的字幕；轮到你发言时，你的话会译好送进会议。"),
         _ => Localizer.T("老师或发言人的话实时变成你的字幕，结束后整理成笔记。")
     };
 
@@ -805,9 +805,9 @@ sealed class LivePage : Grid
             {
                 var (kind, glyph, heading, actions) = state switch
                 {
-                    LaneState.Offline => (BannerKind.Warning, "\uF384", Localizer.T("连接中断，已识别的内容都已保存"), new List<(string, Action)> { (Localizer.T("检查网络"), () => Ui.Open("ms-settings:network-status")) }),
-                    LaneState.Microphone => (BannerKind.Danger, "\uE72E", Localizer.T("需要麦克风权限"), new List<(string, Action)> { (Localizer.T("打开 Windows 隐私设置"), () => Ui.Open("ms-settings:privacy-microphone")) }),
-                    LaneState.Device => (BannerKind.Warning, "\uE8AB", Localizer.T("音频设备有变化"), new List<(string, Action)> { (Localizer.T("选择设备"), () => inspector.IsOpen = true), (Localizer.T("刷新"), shell.NotifyDevicesChanged) }),
+                    LaneState.Disconnected => (BannerKind.Warning, "\uF384", Localizer.T("连接中断，已识别的内容都已保存"), new List<(string, Action)> { (Localizer.T("检查网络"), () => Ui.Open("ms-settings:network-status")) }),
+                    LaneState.NeedsPermission => (BannerKind.Danger, "\uE72E", Localizer.T("需要麦克风权限"), new List<(string, Action)> { (Localizer.T("打开 Windows 隐私设置"), () => Ui.Open("ms-settings:privacy-microphone")) }),
+                    LaneState.DeviceProblem => (BannerKind.Warning, "\uE8AB", Localizer.T("音频设备有变化"), new List<(string, Action)> { (Localizer.T("选择设备"), () => inspector.IsOpen = true), (Localizer.T("刷新"), shell.NotifyDevicesChanged) }),
                     _ => (BannerKind.Danger, "\uE7BA", Localizer.T("无法启动"), new List<(string, Action)> { (Localizer.T("打开 API 设置"), () => shell.Navigate(Page.Settings, "api")) })
                 };
                 // The key includes the lane direction, state and error text, so a new error
@@ -842,12 +842,12 @@ sealed class LivePage : Grid
         // Speaker label for incoming lines: the other side in face-to-face, otherwise meeting
         // audio or computer audio when listening to system sound, or the live room when listening
         // through a microphone.
-        string incomingSpeaker = scene == Scenario.Conversation ? Localizer.T("对方说") : Settings.ListenInput == CaptionInput.System ? scene == Scenario.Meeting ? Localizer.T("会议声音") : Localizer.T("电脑声音") : Localizer.T("现场");
+        string incomingSpeaker = scene == Scenario.InPerson ? Localizer.T("对方说") : Settings.ListenInput == CaptionInput.System ? scene == Scenario.OnlineMeeting ? Localizer.T("会议声音") : Localizer.T("电脑声音") : Localizer.T("现场");
         var incoming = ConversationTimeline.Items(shell.Incoming.Transcript, false, incomingSpeaker,
-            configuration.IncomingSource, configuration.CaptionLanguage, shell.Incoming.Phase == LanePhase.Working);
-        if (scene == Scenario.Lecture) return incoming;
+            configuration.IncomingSource, configuration.CaptionLanguage, shell.Incoming.Phase == LanePhase.Listening);
+        if (scene == Scenario.Class) return incoming;
         var outgoing = ConversationTimeline.Items(shell.Outgoing.Transcript, true, Localizer.T("我说"),
-            configuration.OutgoingSource, configuration.SpeechLanguage, shell.Outgoing.Phase == LanePhase.Working);
+            configuration.OutgoingSource, configuration.SpeechLanguage, shell.Outgoing.Phase == LanePhase.Listening);
         return ConversationTimeline.Merge(incoming, outgoing);
     }
 
@@ -858,7 +858,7 @@ sealed class LivePage : Grid
         // lecture get their own.
         string placeholder = Settings.CaptionInput == CaptionInput.System
             ? Localizer.T("开始后，电脑播放的网课、会议或视频声音会在这里变成字幕。")
-            : scene == Scenario.Conversation
+            : scene == Scenario.InPerson
                 ? Localizer.T("轮到对方时，他们说的话会在这里显示为你的语言；轮到你时，这里显示给对方看的译文。")
                 : Localizer.T("开始后，教室里的声音会在这里变成字幕。坐近讲台或使用外接麦克风效果更好。");
         thread.Sync(ConversationItems(), Settings.FontSize, showOriginal, Settings.TraditionalChinese, placeholder);
@@ -877,13 +877,13 @@ sealed class LivePage : Grid
         summary.HorizontalAlignment = HorizontalAlignment.Left;
         (string, string)[] steps = scene switch
         {
-            Scenario.Conversation =>
+            Scenario.InPerson =>
             [
                 (Localizer.T("对方说话时"), Localizer.T("按「对方说」（Ctrl+L），对方的话会实时变成你的字幕。")),
                 (Localizer.T("轮到你时"), Localizer.T("按「我说」（Ctrl+T），你的话会译好从扬声器播放给对方。")),
                 (Localizer.T("准备好了"), Localizer.T("建议戴耳机，或把音量调低，避免把译音再翻译一次。")),
             ],
-            Scenario.Meeting =>
+            Scenario.OnlineMeeting =>
             [
                 (Localizer.T("开始后"), Localizer.T("会议里的声音会实时出现在这里：上面是原声，下面是你的语言。")),
                 (Localizer.T("需要发言时"), Localizer.T("按下方「开始发言」，你的话会译好送进会议；在会议软件里把麦克风选为虚拟麦克风。")),
@@ -900,7 +900,7 @@ sealed class LivePage : Grid
         for (int i = 0; i < steps.Length; i++)
         {
             stepsPanel.Children.Add(IntroStep(steps[i].Item1, steps[i].Item2, i == 0, i == steps.Length - 1,
-                i == steps.Length - 1 && scene == Scenario.Lecture ? classSource : null));
+                i == steps.Length - 1 && scene == Scenario.Class ? classSource : null));
         }
 
         var page = new StackPanel { Margin = new(0, 34, 0, 0), Children = { summary, stepsPanel } };
@@ -1013,7 +1013,7 @@ sealed class LivePage : Grid
                 var button = new RadioButton
                 {
                     GroupName = group,
-                    Content = Ui.Row(7, Ui.Icon(scene switch { Scenario.Conversation => "\uE716", Scenario.Meeting => "\uE714",
+                    Content = Ui.Row(7, Ui.Icon(scene switch { Scenario.InPerson => "\uE716", Scenario.OnlineMeeting => "\uE714",
                         _ => "\uE7BE" }, 14), new TextBlock { Text = ScenarioName(scene) }),
                     Margin = new(0, 0, 30, 0),
                 };

@@ -340,12 +340,12 @@ public partial class MainWindow : Window
     internal Task ToggleSpeakAsync() => Toggle(Outgoing);
 
     /// <summary>
-    /// Starting cancels the connection at once, Listening stops gracefully, and an idle lane
+    /// Connecting cancels the connection at once, Listening stops gracefully, and an idle lane
     /// starts. Any other phase while the lane is active, such as stopping, does nothing.
     /// </summary>
     private async Task Toggle(TranslationLane lane)
     {
-        if (lane.Phase == LanePhase.Starting) await lane.StopAsync(true);
+        if (lane.Phase == LanePhase.Connecting) await lane.StopAsync(true);
         else if (lane.Phase == LanePhase.Listening) await lane.StopAsync(false);
         else if (!lane.Active) await StartAsync(lane);
     }
@@ -380,8 +380,8 @@ public partial class MainWindow : Window
         var generation = startGeneration;
         if (!await EnsureCanStartAsync() || generation != startGeneration) return;
         lane.ClearProblem();
-        if (Settings.EffectiveScenario == Scenario.FaceToFace && lane.Partner is { Capturing: true }) { await SwitchToAsync(lane); return; }
-        systemPause = null; if (Settings.EffectiveScenario == Scenario.FaceToFace) LastTurn = lane.Outgoing ? Turn.Two : Turn.One;
+        if (Settings.EffectiveScenario == Scenario.InPerson && lane.Partner is { Capturing: true }) { await SwitchToAsync(lane); return; }
+        systemPause = null; if (Settings.EffectiveScenario == Scenario.InPerson) LastTurn = lane.Outgoing ? Turn.Mine : Turn.Theirs;
         var task = lane.StartAsync(); RequestRender();
         if (!lane.Outgoing && Settings.FloatingOnStart && lane.Active) Floating.Open();
         await task;
@@ -389,8 +389,8 @@ public partial class MainWindow : Window
 
     internal async Task SwitchTurnAsync()
     {
-        if (Settings.EffectiveScenario != Scenario.FaceToFace) { Toast(Localizer.T("轮流说话只用于面对面场景。")); return; }
-        await SwitchToAsync(TurnTaking.Next(Incoming.Capturing, Outgoing.Capturing, LastTurn) == Turn.One ? Incoming : Outgoing);
+        if (Settings.EffectiveScenario != Scenario.InPerson) { Toast(Localizer.T("轮流说话只用于面对面场景。")); return; }
+        await SwitchToAsync(TurnTaking.Next(Incoming.Capturing, Outgoing.Capturing, LastTurn) == Turn.Theirs ? Incoming : Outgoing);
     }
 
     /// <summary>
@@ -402,11 +402,11 @@ public partial class MainWindow : Window
     {
         var generation = startGeneration;
         if (!await EnsureCanStartAsync() || generation != startGeneration) return;
-        var other = target.Partner!; LastTurn = target.Outgoing ? Turn.Two : Turn.One; systemPause = null; RequestRender();
-        if (other.Phase == LanePhase.Starting) await other.StopAsync(true);
+        var other = target.Partner!; LastTurn = target.Outgoing ? Turn.Mine : Turn.Theirs; systemPause = null; RequestRender();
+        if (other.Phase == LanePhase.Connecting) await other.StopAsync(true);
         else if (other.Capturing) _ = other.StopAsync(false);
         await target.WhenIdle();
-        if (generation == startGeneration && !Ending && !Quitting && !target.Active && LastTurn == (target.Outgoing ? Turn.Two : Turn.One)) { target.ClearProblem(); await target.StartAsync(); }
+        if (generation == startGeneration && !Ending && !Quitting && !target.Active && LastTurn == (target.Outgoing ? Turn.Mine : Turn.Theirs)) { target.ClearProblem(); await target.StartAsync(); }
     }
 
     /// <summary>
@@ -538,7 +538,7 @@ public partial class MainWindow : Window
     private void RenderTray()
     {
         if (listenItem is null) BuildTray();
-        listenItem!.Text = Incoming.Phase == LanePhase.Listening ? Localizer.T("暂停听译") : Incoming.Phase == LanePhase.Starting ? Localizer.T("取消连接") : Localizer.T("开始听译");
+        listenItem!.Text = Incoming.Phase == LanePhase.Listening ? Localizer.T("暂停听译") : Incoming.Phase == LanePhase.Connecting ? Localizer.T("取消连接") : Localizer.T("开始听译");
         listenItem.Enabled = Incoming.Phase != LanePhase.Stopping && !Quitting; floatingItem!.Checked = Floating.IsVisible; unlockItem!.Visible = Floating.Locked;
         muteItem!.Enabled = Outgoing.Active;
         var one = Incoming.State; var two = Outgoing.State;
@@ -631,7 +631,7 @@ public partial class MainWindow : Window
     private async Task ResumeAfterPauseAsync((bool One, bool Two) lanes)
     {
         systemPause = null; RequestRender();
-        if (Settings.EffectiveScenario == Scenario.FaceToFace) await StartAsync(LastTurn == Turn.Two ? Outgoing : Incoming);
+        if (Settings.EffectiveScenario == Scenario.InPerson) await StartAsync(LastTurn == Turn.Mine ? Outgoing : Incoming);
         else { if (lanes.One) await StartAsync(Incoming); if (lanes.Two) await StartAsync(Outgoing); }
     }
 

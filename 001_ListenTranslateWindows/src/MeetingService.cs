@@ -93,18 +93,18 @@ public sealed class MeetingService
         try
         {
             var loaded = Repository.Load();
-            Meetings.AddRange(loaded.meetings);
+            Meetings.AddRange(loaded.Meetings);
             // Unreadable files are counted, not loaded: with 2 damaged files the error names 2 and
             // the rest load normally.
-            if (loaded.damaged > 0) Error = readError = Localizer.T("{0} 份记录无法读取，原文件已保留。", loaded.damaged);
+            if (loaded.Damaged > 0) Error = readError = Localizer.T("{0} 份记录无法读取，原文件已保留。", loaded.Damaged);
             // Records left open by a crash are repaired: an unended meeting is ended, and a notes
-            // job marked Active cannot still be running, so it returns to None; only repaired
+            // job marked Generating cannot still be running, so it returns to Pending; only repaired
             // records are rewritten.
             foreach (var meeting in Meetings)
             {
                 var repaired = false;
                 if (meeting.EndedAt is null) { meeting.End(true); repaired = true; }
-                if (meeting.MinutesState == MinutesState.Active) { meeting.MinutesState = MinutesState.None; repaired = true; }
+                if (meeting.MinutesState == MinutesState.Generating) { meeting.MinutesState = MinutesState.Pending; repaired = true; }
                 if (repaired) Save(meeting);
             }
         }
@@ -338,13 +338,13 @@ public sealed class MeetingService
         // job.
         var configuration = settings.Configuration;
         var key = settings.NotesKey;
-        // Saved as Active before the request, so a crash mid-request is reset to None on the next
+        // Saved as Generating before the request, so a crash mid-request is reset to Pending on the next
         // load.
-        meeting.MinutesState = MinutesState.Active;
+        meeting.MinutesState = MinutesState.Generating;
         meeting.MinutesError = null;
         await Save(meeting);
         Changed?.Invoke();
-        // Cancellation from shutdown returns the meeting to None; an InvalidOperationException
+        // Cancellation from shutdown returns the meeting to Pending; an InvalidOperationException
         // keeps its own message; any other failure gets a generic message saying the transcript
         // was kept.
         try
@@ -360,7 +360,7 @@ public sealed class MeetingService
             meeting.MinutesModel = configuration.NotesModelName;
             meeting.MinutesCreatedAt = DateTimeOffset.UtcNow;
         }
-        catch (OperationCanceledException) when (lifetime.IsCancellationRequested) { meeting.MinutesState = MinutesState.None; }
+        catch (OperationCanceledException) when (lifetime.IsCancellationRequested) { meeting.MinutesState = MinutesState.Pending; }
         catch (InvalidOperationException error) { meeting.MinutesState = MinutesState.Failed; meeting.MinutesError = error.Message; }
         catch { meeting.MinutesState = MinutesState.Failed; meeting.MinutesError = Localizer.T("笔记请求未成功，文字记录已保留。"); }
         // Runs after success or any handled failure, so progress is cleared and the final state

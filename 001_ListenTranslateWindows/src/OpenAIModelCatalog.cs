@@ -76,15 +76,16 @@ public sealed class OpenAIModelCatalog
             request.Headers.Authorization = new("Bearer", key);
             using var response = await client.SendAsync(request);
             if (!response.IsSuccessStatusCode) throw new HttpRequestException("HTTP " + ((int)response.StatusCode).ToString(System.Globalization.CultureInfo.InvariantCulture));
-            using var document = JsonDocument.Parse(await response.Content.ReadAsStringAsync());
+            var json = await response.Content.ReadAsStringAsync();
+            using var document = JsonDocument.Parse(json);
             // Items lacking an id, or whose id is not a string, are dropped.
             var ids = document.RootElement.GetProperty("data").EnumerateArray()
                 .Where(item => item.TryGetProperty("id", out _)).Select(item => item.GetProperty("id").GetString()).OfType<string>();
             var all = ids.ToArray();
-            // Realtime ids are deduplicated and sorted ordinally; notes ordering is left to
-            // OpenAIModels.OrderedNotes.
+            // Realtime ids are deduplicated and sorted ordinally; notes come from
+            // OpenAIModels.Parse, newest first.
             var realtime = all.Where(OpenAIModels.IsRealtime).Distinct(StringComparer.Ordinal).Order(StringComparer.Ordinal).ToArray();
-            var notes = OpenAIModels.OrderedNotes(all.Where(OpenAIModels.IsNotes)).ToArray();
+            var notes = OpenAIModels.Parse(json)?.Notes ?? [];
             // A reply with no usable model counts as a failure, so the previous lists and cache
             // stay.
             if (realtime.Length == 0 && notes.Length == 0) throw new InvalidOperationException(Localizer.T("没有收到可用模型。"));
@@ -92,7 +93,7 @@ public sealed class OpenAIModelCatalog
             // lists but sets Problem.
             Realtime = realtime; Notes = notes; UpdatedAt = DateTimeOffset.UtcNow;
             Directory.CreateDirectory(AppSettings.Folder);
-            await DocumentWrite.AtomicallyAsync(FilePath, new Stored(realtime, notes, UpdatedAt.Value), MeetingSnapshot.SaveAsync);
+            await MeetingRepository.AtomicWrite(FilePath, JsonSerializer.Serialize(new Stored(realtime, notes, UpdatedAt.Value), DocumentJson.Options));
         }
         catch (Exception error) when (error is HttpRequestException or OperationCanceledException or JsonException or InvalidOperationException or IOException or KeyNotFoundException)
         {

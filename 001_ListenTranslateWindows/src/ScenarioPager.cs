@@ -108,7 +108,7 @@ sealed class ScenarioPager : Grid
     /// </summary>
     double Width0 => Math.Max(1, viewport.ActualWidth);
     double Pitch => Width0 + Gap;
-    PageSwipe Rules => new(index, pages.Length, Contact: false, Locked: Locked);
+    PageSwipe Rules => new(index, pages.Length, RightToLeft: false, Locked: Locked);
 
     public void HideHint() => hint.Visibility = Visibility.Collapsed;
 

@@ -512,11 +512,11 @@ namespace ListenTranslate.Windows {
 			openNotesModel.Visibility = service == NotesProvider.Qwen ? Visibility.Collapsed : Visibility.Visible;
 			suggest.Visibility = service == NotesProvider.OpenAI ? Visibility.Visible : Visibility.Collapsed;
 			notesExample.Text = service == NotesProvider.OpenAI ? "gpt-5-mini" : "deepseek-chat";
-			notesEndpointRow.Visibility = service == NotesProvider.Other ? Visibility.Visible : Visibility.Collapsed;
+			notesEndpointRow.Visibility = service == NotesProvider.Compatible ? Visibility.Visible : Visibility.Collapsed;
 			// A separate notes key box appears only when, under the on-screen provider choices,
 			// notes use a different key file than live translation.
 			notesKeyRow.Visibility = AppSettings.NotesKeyFile(profile) != AppSettings.LiveKeyFile(profile) ? Visibility.Visible : Visibility.Collapsed;
-			notesGroup.Footer!.Text = service == NotesProvider.Other ? Localizer.T("填写兼容 OpenAI 格式的接口地址（例如 https://api.deepseek.com/v1）和模型名称；本机服务可用 http://localhost。") : Localizer.T("会议结束后，用这里的服务整理笔记和纪要。");
+			notesGroup.Footer!.Text = service == NotesProvider.Compatible ? Localizer.T("填写兼容 OpenAI 格式的接口地址（例如 https://api.deepseek.com/v1）和模型名称；本机服务可用 http://localhost。") : Localizer.T("会议结束后，用这里的服务整理笔记和纪要。");
 			Separate(notesGroup.List);
 			ShowKeys();
 		}
@@ -653,7 +653,7 @@ namespace ListenTranslate.Windows {
 				var typed = (profile.LiveProvider == LiveProvider.OpenAI ? openAIKey : key).Password.Trim();
 				// A typed key is used first, otherwise the stored key for the draft's live key
 				// file.
-				await client.ConnectAsync(profile, typed.Length > 0 ? typed : Settings.SavedKey(AppSettings.LiveKeyFile(profile)));
+				await client.ConnectAsync(profile, typed.Length > 0 ? typed : Settings.SavedKey(AppSettings.LiveKeyFile(profile)), outgoing: false, ownVoice: false);
 				apiMessage.Text = Localizer.T("连接与会话配置成功。实际字幕、音色和设备输出仍需开始后验证。");
 			} catch (Exception error) {
 				apiMessage.Text = error.Message;
@@ -751,7 +751,7 @@ namespace ListenTranslate.Windows {
 				// whichever thread raises Audio.
 				capture.Audio += (_, level) => { if (level > .001) Interlocked.Exchange(ref heard, 1); };
 				capture.Failed += value => failure = value;
-				await capture.StartAsync();
+				await capture.StartAsync(CancellationToken.None);
 				// Capture runs for a fixed five seconds.
 				await Task.Delay(5000);
 				await capture.StopAsync();

@@ -52,7 +52,7 @@ public sealed class TranslationLane
     private Task? startTask;
     private Task? stopTask;
     /// <summary>
-    /// Set by a failure so that the stop which follows ends in Failed, not Stopped.
+    /// Set by a failure so that the stop which follows ends in Failed, not Idle.
     /// </summary>
     private bool failed;
     /// <summary>
@@ -100,13 +100,13 @@ public sealed class TranslationLane
     /// <summary>Seconds of translated audio queued but not yet played.</summary>
     public double OutputDelay => player?.QueuedSeconds ?? 0;
     /// <summary>
-    /// Closing counts as active, so StartAsync refuses to start again while a stop is still
+    /// Stopping counts as active, so StartAsync refuses to start again while a stop is still
     /// releasing devices.
     /// </summary>
-    public bool Active => Phase is LanePhase.Opening or LanePhase.Capturing or LanePhase.Closing;
+    public bool Active => Phase is LanePhase.Connecting or LanePhase.Listening or LanePhase.Stopping;
 
     /// <summary>True while the lane is opening or capturing.</summary>
-    public bool Capturing => Phase is LanePhase.Opening or LanePhase.Capturing;
+    public bool Capturing => Phase is LanePhase.Connecting or LanePhase.Listening;
 
     /// <summary>True while this lane is holding the real microphone.</summary>
     public bool UsesMicrophone => outgoing || micStream;
@@ -123,7 +123,7 @@ public sealed class TranslationLane
         // Checks run in order: permission, already running or still stopping, API key, device
         // choices, then the partner's microphone. Each early refusal ends in Failed without
         // touching devices.
-        if (!CanStart()) return Refuse(Localizer.T("请先完成授权验证与首次使用设置。"), LaneProblem.None);
+        if (!CanStart()) return Refuse(Localizer.T("请先完成授权验证与首次使用设置。"), LaneProblem.Error);
         if (Active || (stopTask is { IsCompleted: false }))
             return Task.CompletedTask;
 
@@ -132,17 +132,17 @@ public sealed class TranslationLane
         bool caption = !outgoing && settings.ListenInput == CaptionInput.Microphone;
         bool speaker = outgoing && settings.EffectiveScenario == Scenario.InPerson;
         if (string.IsNullOrWhiteSpace(settings.LiveKey))
-            return Refuse(settings.Configuration.LiveProvider == LiveProvider.Azure
+            return Refuse(settings.Configuration.LiveProvider == LiveProvider.OpenAI
                 ? Localizer.T("请先在“设置 › 翻译与 API”中填写 API Key。")
-                : Localizer.T("请先打开设置，填写百炼 API Key。"), LaneProblem.None);
+                : Localizer.T("请先打开设置，填写百炼 API Key。"), LaneProblem.Error);
         // The outgoing lane always needs a microphone; it needs the virtual output only when it
         // does not play through the in-person speaker.
         if (outgoing && (settings.MicrophoneId.Length == 0 || (!speaker && settings.OutputId.Length == 0)))
-            return Refuse(Localizer.T("请在设置中选择真实麦克风和虚拟译音输出。"), LaneProblem.Setup);
+            return Refuse(Localizer.T("请在设置中选择真实麦克风和虚拟译音输出。"), LaneProblem.Device);
         if (speaker && settings.InPersonOutputId.Length == 0)
-            return Refuse(Localizer.T("请在设置中选择面对面时播放译音的扬声器或耳机。"), LaneProblem.Setup);
+            return Refuse(Localizer.T("请在设置中选择面对面时播放译音的扬声器或耳机。"), LaneProblem.Device);
         if (caption && settings.MicrophoneId.Length == 0)
-            return Refuse(Localizer.T("请在设置中选择课堂或现场使用的真实麦克风。"), LaneProblem.Setup);
+            return Refuse(Localizer.T("请在设置中选择课堂或现场使用的真实麦克风。"), LaneProblem.Device);
 
         var partner = Partner;
         // A busy microphone sets only a Notice: Phase, Error and Problem are left unchanged, so
@@ -169,7 +169,7 @@ public sealed class TranslationLane
         startup = new(); meetings.Begin(settings); record = meetings.Active?.Id;
         var c = settings.Configuration;
         Transcript.Begin(record ?? streamId, outgoing ? c.SpeechLanguage : c.CaptionLanguage, outgoing ? c.OutgoingSource : c.IncomingSource);
-        Phase = LanePhase.Opening; Changed?.Invoke();
+        Phase = LanePhase.Connecting; Changed?.Invoke();
         // Kept so StopCore can wait for an interrupted start before releasing devices.
         return startTask = StartCore(streamId, caption, startup.Token);
     }
@@ -195,7 +195,7 @@ public sealed class TranslationLane
     private async Task StartCore(Guid id, bool mic, CancellationToken token)
     {
         var c = settings.Configuration;
-        var channel = outgoing ? MeetingChannel.Speaking : mic ? MeetingChannel.Microphone : MeetingChannel.Computer;
+        var channel = outgoing ? MeetingChannel.Microphone : mic ? MeetingChannel.Classroom : MeetingChannel.System;
         string source = outgoing ? c.OutgoingSource : c.IncomingSource;
         string target = outgoing ? c.SpeechLanguage : c.CaptionLanguage;
         var glossary = outgoing ? null : Glossary.Parse(settings.GlossaryText);
@@ -231,7 +231,7 @@ public sealed class TranslationLane
                     {
                         // Transcript lines fall back to the source language and translation lines
                         // to the target language.
-                        var language = u.Line.LanguageOr(u.Track == MeetingTrack.Transcript, u.Track == MeetingTrack.Transcript ? source : target);
+                        var language = u.Line.LanguageOr(u.Track == MeetingTrack.Original, u.Track == MeetingTrack.Original ? source : target);
                         meetings.Record(u.Line, channel, u.Track, id, language, ChineseScript.Display(u.Line.Text, language, traditional));
                     }
                     if (update is { } one) Record(one);
@@ -256,7 +256,7 @@ public sealed class TranslationLane
             service.Failed += message => dispatcher.BeginInvoke(() => FailAsync(message, id, null));
 
             var connect = service.ConnectAsync(c, settings.LiveKey, outgoing, settings.UseOwnVoice, linked.Token, glossary,
-                !outgoing && settings.EffectiveScenario == Scenario.Classroom);
+                !outgoing && settings.EffectiveScenario == Scenario.Class);
             Task devices = StartDevicesAsync(service, id, mic, linked.Token);
             // The Settle wrappers never throw, so WhenAll waits for both halves. The first
             // exception is then rethrown into the teardown below.
@@ -264,7 +264,7 @@ public sealed class TranslationLane
             if (failure is not null) throw failure;
             // A user stop during opening lands in the catch as a cancellation, not as success.
             token.ThrowIfCancellationRequested();
-            Phase = LanePhase.Capturing;
+            Phase = LanePhase.Listening;
             Changed?.Invoke();
         }
         catch (Exception e)
@@ -277,9 +277,9 @@ public sealed class TranslationLane
             Level = 0;
             // When StopCore is already closing this session, it owns the final phase and message,
             // so this block leaves them alone.
-            if (id == streamId && Phase != LanePhase.Closing)
+            if (id == streamId && Phase != LanePhase.Stopping)
             {
-                // Cancellation ends in Stopped with no error; any other exception ends in Failed
+                // Cancellation ends in Idle with no error; any other exception ends in Failed
                 // with a classified Problem.
                 bool cancelled = token.IsCancellationRequested;
                 Error = cancelled ? null : e.Message;
@@ -287,7 +287,7 @@ public sealed class TranslationLane
                 Problem = cancelled ? null : LaneStates.Classify(e, e.Message);
                 Transcript.Interrupt();
                 try { await meetings.InterruptAsync(id); }
-                finally { Phase = failed ? LanePhase.Failed : LanePhase.Stopped; Changed?.Invoke(); }
+                finally { Phase = failed ? LanePhase.Failed : LanePhase.Idle; Changed?.Invoke(); }
             }
             return;
         }
@@ -311,8 +311,8 @@ public sealed class TranslationLane
         {
             player = new TranslatedAudioPlayer();
             player.Failed += message => dispatcher.BeginInvoke(() => FailAsync(message, id, null));
-            // The in-person speaker is used with no fallback; the virtual output may fall back.
-            player.Start(speakerRoute ? settings.InPersonOutputId : settings.OutputId, allowFallback: !speakerRoute);
+            // The virtual output must be a virtual device; the in-person speaker need not be.
+            player.Start(speakerRoute ? settings.InPersonOutputId : settings.OutputId, requireVirtual: !speakerRoute);
         }
         // The first argument is true only for the incoming lane on computer audio, which captures
         // from SpeakersId; every other case uses MicrophoneId.
@@ -366,16 +366,16 @@ public sealed class TranslationLane
         // The id is captured first, because the finally block replaces streamId before archiving
         // this session's interruption.
         var id = streamId;
-        bool starting = Phase == LanePhase.Opening;
+        bool starting = Phase == LanePhase.Connecting;
         // Nothing is running or held, so the phase stays as it is.
         if (!Active && capture is null && player is null)
             return;
-        Phase = LanePhase.Closing;
+        Phase = LanePhase.Stopping;
         Changed?.Invoke();
         try
         {
             // While opening, cancelling and disposing unblock a pending connect or device start.
-            // Awaiting startTask then lets StartCore's teardown finish, and its Closing check
+            // Awaiting startTask then lets StartCore's teardown finish, and its Stopping check
             // leaves the result to this method.
             if (starting)
             {
@@ -410,7 +410,7 @@ public sealed class TranslationLane
             await ReleaseCaptureAsync();
             Transcript.Interrupt();
             try { await meetings.InterruptAsync(id); }
-            finally { Level = 0; Phase = failed ? LanePhase.Failed : LanePhase.Stopped; Changed?.Invoke(); }
+            finally { Level = 0; Phase = failed ? LanePhase.Failed : LanePhase.Idle; Changed?.Invoke(); }
         }
     }
 
@@ -433,7 +433,7 @@ public sealed class TranslationLane
     {
         // Stale sessions and lanes that are already closing are ignored, so one failure cannot
         // start a second stop.
-        if (id != streamId || Phase == LanePhase.Closing) return;
+        if (id != streamId || Phase == LanePhase.Stopping) return;
         Error = message; failed = true;
         Problem = LaneStates.Classify(error, message);
         // An immediate stop skips finishing the service and draining audio.
@@ -457,10 +457,10 @@ public sealed class TranslationLane
     /// <summary>Returns a failed lane to ready-to-retry once the user has read its advice.</summary>
     public void ClearProblem()
     {
-        // Only Failed moves to Stopped; other phases are left alone.
+        // Only Failed moves to Idle; other phases are left alone.
         if (Phase == LanePhase.Failed)
         {
-            Phase = LanePhase.Stopped;
+            Phase = LanePhase.Idle;
             Error = null;
             Problem = null;
             Changed?.Invoke();

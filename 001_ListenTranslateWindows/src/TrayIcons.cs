@@ -29,7 +29,7 @@ internal static class TrayIcons
         string key = LaneStates.IsLive(speak) ? "speak"
                 : LaneStates.IsLive(listen) ? "listen"
                 : LaneStates.IsProblem(listen) || LaneStates.IsProblem(speak) ? "problem"
-                : listen is LaneState.Opening or LaneState.Closing || speak is LaneState.Opening or LaneState.Closing ? "busy"
+                : listen is LaneState.Connecting or LaneState.Finishing || speak is LaneState.Connecting or LaneState.Finishing ? "busy"
                 : "ready";
         // The cache is never cleared, so it holds at most one Icon per key.
         if (cache.TryGetValue(key, out var icon)) return icon;
