@@ -526,7 +526,7 @@ public partial class MainWindow : Window
         Item(Localizer.T("显示听译"), ShowPanel); listenItem = Item(Localizer.T("开始听译"), () => _ = ToggleListenAsync());
         floatingItem = Item(Localizer.T("悬浮字幕"), Floating.Toggle); unlockItem = Item(Localizer.T("解锁悬浮字幕"), () => Floating.SetLocked(false));
         muteItem = Item(Localizer.T("立即静音译音"), () => _ = MuteAsync()); menu.Items.Add(new Forms.ToolStripSeparator()); Item(Localizer.T("退出听译"), () => _ = QuitAsync());
-        var old = tray.ContextMenuStrip; tray.ContextMenuStrip = menu; old?.Dispose(); RenderTray();
+        var old = tray.ContextMenuStrip; tray.ContextMenuStrip = menu; old?.Dispose(); RenderTray(); tray.Visible = true;
         Forms.ToolStripMenuItem Item(string text, Action action) { var item = new Forms.ToolStripMenuItem(text); item.Click += (_, _) => Dispatcher.BeginInvoke(action); menu.Items.Add(item); return item; }
     }
 
