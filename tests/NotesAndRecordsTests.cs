@@ -10,19 +10,24 @@ using ListenTranslate.Core;
 
 namespace ListenTranslate.Tests;
 
+/// <summary>A chat-completions server for the notes and vocabulary clients: answers every request with one
+/// status and body, and keeps what the client sent.</summary>
+sealed class ChatServer(HttpStatusCode status, string reply) : HttpMessageHandler
+{
+    public Uri? Uri;
+    public string? Authorization, Body;
+
+    protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken token)
+    {
+        Uri = request.RequestUri;
+        Authorization = request.Headers.Authorization?.ToString();
+        Body = await request.Content!.ReadAsStringAsync(token);
+        return new HttpResponseMessage(status) { Content = new StringContent(reply, Encoding.UTF8, "application/json") };
+    }
+}
+
 public class NotesAndRecordsTests
 {
-    sealed class NotesServer(HttpStatusCode status, string reply) : HttpMessageHandler
-    {
-        public HttpRequestMessage? Request;
-        public JsonElement Body;
-        protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken token)
-        {
-            Request = request;
-            Body = JsonDocument.Parse(await request.Content!.ReadAsStringAsync(token)).RootElement.Clone();
-            return new(status) { Content = new StringContent(reply, Encoding.UTF8, "application/json") };
-        }
-    }
 
     static readonly TranslationConfiguration Compatible = new()
     {
@@ -48,17 +53,18 @@ public class NotesAndRecordsTests
         Assert.True(meeting.Entries[2].Interrupted);
 
         const string notes = "## 概要\n- 周五发布 [R000001]";
-        var server = new NotesServer(HttpStatusCode.OK, JsonSerializer.Serialize(new { choices = new[] { new { finish_reason = "stop", message = new { content = notes } } } }));
+        var server = new ChatServer(HttpStatusCode.OK, JsonSerializer.Serialize(new { choices = new[] { new { finish_reason = "stop", message = new { content = notes } } } }));
         using (var client = new MinutesClient(Compatible, "sk-notes", server))
             meeting.Minutes = await client.GenerateAsync(meeting);
         meeting.MinutesState = MinutesState.Ready;
 
-        Assert.Equal("http://127.0.0.1:8089/v1/chat/completions", server.Request!.RequestUri!.ToString());
-        Assert.Equal("Bearer sk-notes", server.Request.Headers.Authorization!.ToString());
-        Assert.Equal("local-notes", server.Body.String("model"));
-        Assert.Equal(6000, server.Body.Child("max_tokens").GetInt32());
-        Assert.False(server.Body.Has("enable_thinking"));
-        var messages = server.Body.Child("messages");
+        Assert.Equal("http://127.0.0.1:8089/v1/chat/completions", server.Uri!.ToString());
+        Assert.Equal("Bearer sk-notes", server.Authorization);
+        var body = JsonDocument.Parse(server.Body!).RootElement;
+        Assert.Equal("local-notes", body.String("model"));
+        Assert.Equal(6000, body.Child("max_tokens").GetInt32());
+        Assert.False(body.Has("enable_thinking"));
+        var messages = body.Child("messages");
         Assert.Contains("hasIncompleteEntries=true", messages[0].String("content"));
         var transcript = messages[1].String("content")!;
         Assert.StartsWith("[R000001] [", transcript);
@@ -72,7 +78,7 @@ public class NotesAndRecordsTests
     {
         var meeting = Meeting();
         meeting.End();
-        var server = new NotesServer(HttpStatusCode.Unauthorized, """{"error":{"code":"INVALID_API_KEY","message":"bad key"}}""");
+        var server = new ChatServer(HttpStatusCode.Unauthorized, """{"error":{"code":"INVALID_API_KEY","message":"bad key"}}""");
         using var client = new MinutesClient(Compatible, "sk-notes", server);
 
         var failure = await Assert.ThrowsAsync<NotesServiceFailure>(() => client.GenerateAsync(meeting));

@@ -94,7 +94,7 @@ public class VocabularyClientTests
     public async Task ExplainsFromAChatCompletion()
     {
         var content = "```json\n{\"meaning\":\"梯度\",\"pronunciation\":{\"text\":\"ˈɡreɪdiənt\",\"system\":\"ipa\"},\"usage\":\"名词\",\"examples\":[{\"text\":\"A steep gradient.\",\"translation\":\"很陡的坡度。\"}]}\n```";
-        var handler = new Server(HttpStatusCode.OK, Reply(content));
+        var handler = new ChatServer(HttpStatusCode.OK, Reply(content));
         using var client = new VocabularyClient(Configuration, " key ", handler);
         var explanation = await client.ExplainAsync(Selection, "Chinese");
         Assert.Equal("梯度", explanation.Meaning);
@@ -123,7 +123,7 @@ public class VocabularyClientTests
             "cut off" => Reply(good, finish: "length"),
             _ => "{}",
         };
-        using var client = new VocabularyClient(Configuration, "key", new Server(status, reply));
+        using var client = new VocabularyClient(Configuration, "key", new ChatServer(status, reply));
         var error = await Assert.ThrowsAsync<VocabularyException>(() => client.ExplainAsync(Selection, "Chinese"));
         if (status != HttpStatusCode.OK) Assert.Contains("HTTP 401", error.Message);
     }
@@ -131,24 +131,9 @@ public class VocabularyClientTests
     [Fact]
     public async Task NeedsAKeyBeforeSending()
     {
-        var handler = new Server(HttpStatusCode.OK, "{}");
+        var handler = new ChatServer(HttpStatusCode.OK, "{}");
         using var client = new VocabularyClient(Configuration, " ", handler);
         await Assert.ThrowsAsync<VocabularyException>(() => client.ExplainAsync(Selection, "Chinese"));
         Assert.Null(handler.Uri);
-    }
-
-    /// <summary>Answers every request with one status and body, and keeps what the client sent.</summary>
-    private sealed class Server(HttpStatusCode status, string reply) : HttpMessageHandler
-    {
-        public Uri? Uri;
-        public string? Authorization, Body;
-
-        protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken token)
-        {
-            Uri = request.RequestUri;
-            Authorization = request.Headers.Authorization?.ToString();
-            Body = await request.Content!.ReadAsStringAsync(token);
-            return new HttpResponseMessage(status) { Content = new StringContent(reply, Encoding.UTF8, "application/json") };
-        }
     }
 }
