@@ -152,7 +152,7 @@ public sealed class AppSettings : SessionPreferences
     /// <summary>
     /// A null or whitespace argument leaves that key file and the cached key unchanged. If both
     /// providers resolve to the same file, notesKey is written second and wins; for example, a
-    /// QwenRealtime live provider with Qwen notes both use the Qwen file.
+    /// LiveProvider.Qwen with Qwen notes both use the Qwen file.
     /// </summary>
     public async Task SaveAsync(string? liveKey = null, string? notesKey = null)
     {

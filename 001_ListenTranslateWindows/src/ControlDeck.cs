@@ -173,7 +173,7 @@ internal sealed class ControlDeck : Border
     /// <summary>The source the scenario listens to and the word that qualifies it.</summary>
     private (string Source, string Detail) ListenSource()
     {
-        if (Settings.CaptionInput == CaptionInput.Microphone)
+        if (Settings.ListenInput == CaptionInput.Microphone)
         {
             var mic = choices?.Microphones.Find(x => x.Id == Settings.MicrophoneId)?.Name ?? Localizer.T("未选择");
             return (Localizer.T("麦克风 · {0}", mic), mic);

@@ -29,7 +29,7 @@ internal sealed class LevelMeter : FrameworkElement
         set { if (this.value != value) { this.value = value; InvalidateVisual(); } }
     }
 
-    /// <summary>Clamps to 0..1 and rounds to the nearest bar: 0.5 gives 0.6, 3 gives 1.</summary>
+    /// <summary>Clamps to 0..1 and rounds to the nearest bar, half to even: 0.5 gives 0.4, 3 gives 1.</summary>
     public static double Step(double level) => Math.Round(Math.Clamp(level, 0, 1) * Bars) / Bars;
 
     protected override Size MeasureOverride(Size available) => new(Bars * (Bar + Gap) - Gap, Tallest);

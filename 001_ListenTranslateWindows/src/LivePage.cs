@@ -534,14 +534,14 @@ sealed class LivePage : Grid
         if (scene is Scenario.Class) Row(Localizer.T("来源"), inspectorSource!);
         // The microphone appears under listening when captions come from it, and otherwise under
         // speaking at the line marked below, so it is never listed twice.
-        if (Settings.CaptionInput == CaptionInput.Microphone) Row(Localizer.T("麦克风"), microphone);
+        if (Settings.ListenInput == CaptionInput.Microphone) Row(Localizer.T("麦克风"), microphone);
         else Row(Localizer.T("来源"), systemSource);
         if (speaking)
         {
             Section(scene is Scenario.InPerson ? Localizer.T("我说") : Localizer.T("发言"));
             Row(Localizer.T("我说的语言"), speakSource);
             Row(Localizer.T("对方听到"), speakTarget);
-            if (Settings.CaptionInput != CaptionInput.Microphone) Row(Localizer.T("麦克风"), microphone);
+            if (Settings.ListenInput != CaptionInput.Microphone) Row(Localizer.T("麦克风"), microphone);
             // In meetings the output is where translated speech is sent into the meeting; in
             // face-to-face it is the speaker that plays it.
             Row(scene is Scenario.OnlineMeeting ? Localizer.T("送入会议") : Localizer.T("播放到"), output);
@@ -856,7 +856,7 @@ sealed class LivePage : Grid
         Scenario scene = Settings.EffectiveScenario;
         // System audio input always gets the system-sound placeholder; otherwise face-to-face and
         // lecture get their own.
-        string placeholder = Settings.CaptionInput == CaptionInput.System
+        string placeholder = Settings.ListenInput == CaptionInput.System
             ? Localizer.T("开始后，电脑播放的网课、会议或视频声音会在这里变成字幕。")
             : scene == Scenario.InPerson
                 ? Localizer.T("轮到对方时，他们说的话会在这里显示为你的语言；轮到你时，这里显示给对方看的译文。")

@@ -139,7 +139,7 @@ public partial class MainWindow : Window
         Content = root;
         BuildShell();
         BindKeys();
-        tray.MouseClick += (_, e) => { if (e.Button == Forms.MouseButtons.Right) Dispatcher.Invoke(ShowPanel); };
+        tray.MouseClick += (_, e) => { if (e.Button == Forms.MouseButtons.Left) Dispatcher.Invoke(ShowPanel); };
         toastTimer.Tick += (_, _) => HideToast();
         clock.Tick += (_, _) => { Outgoing.CheckOutput(); Count(); RequestRender(); };
         clock.Start();

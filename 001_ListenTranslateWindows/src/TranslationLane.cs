@@ -311,7 +311,7 @@ public sealed class TranslationLane
         {
             player = new TranslatedAudioPlayer();
             player.Failed += message => dispatcher.BeginInvoke(() => FailAsync(message, id, null));
-            // The virtual output must be a virtual device; the in-person speaker need not be.
+            // The virtual output must be a virtual device; the in-person speaker must be a real one.
             player.Start(speakerRoute ? settings.InPersonOutputId : settings.OutputId, requireVirtual: !speakerRoute);
         }
         // The first argument is true only for the incoming lane on computer audio, which captures
