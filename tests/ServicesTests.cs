@@ -1,7 +1,7 @@
 /*
- * The Windows services under the speaking lane, the update check and activation, compiled from the
- * app's sources: the translated-audio queue, the release manifest read through a handler, and the
- * licence service unconfigured and against a licence server on 127.0.0.1 that always refuses. No
+ * The Windows services under the speaking lane, the update check, the OpenAI model list and
+ * activation, compiled from the app's sources: the translated-audio queue, the release manifest and
+ * the model list read through a handler, and the licence service unconfigured and against a licence server on 127.0.0.1 that always refuses. No
  * test makes, stores or accepts a licence.
  */
 using System.Net;
@@ -77,6 +77,38 @@ public class AppReleaseTests
     {
         var error = await Record.ExceptionAsync(() => Fetch(manifest));
         Assert.True(error is JsonException or InvalidOperationException or KeyNotFoundException or FormatException or ArgumentException, error?.ToString());
+    }
+}
+
+public class OpenAIModelCatalogTests
+{
+    private sealed class Models : HttpMessageHandler
+    {
+        public int Requests;
+        public bool Disposed;
+
+        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken token)
+        {
+            ObjectDisposedException.ThrowIf(Disposed, this);
+            Requests++;
+            return Task.FromResult(new HttpResponseMessage(HttpStatusCode.OK)
+            {
+                Content = new StringContent("""{"data": [{"id": "gpt-realtime"}, {"id": "gpt-realtime-whisper"}, {"id": "gpt-5-mini"}]}""")
+            });
+        }
+
+        protected override void Dispose(bool disposing) => Disposed = true;
+    }
+
+    [Fact]
+    public async Task RefreshesAgainThroughTheHandlerItWasGiven()
+    {
+        var models = new Models();
+        var catalog = new OpenAIModelCatalog(models);
+        await catalog.RefreshAsync("key");
+        await catalog.RefreshAsync("key");
+        Assert.Equal(2, models.Requests);
+        Assert.Equal(["gpt-realtime"], catalog.Realtime);
     }
 }
 

@@ -327,8 +327,9 @@ internal sealed class ControlDeck : Border
             width = double.PositiveInfinity;
         }
 
-        // The divider's own width plus both margins, 1 + 20 + 20 = 41.
-        var chrome = divider.Width + divider.Margin.Left + divider.Margin.Right;
+        // The side-by-side divider's width plus both margins, 1 + 20 + 20 = 41. Constants, because
+        // the stacked form leaves the divider with a NaN width and no side margins.
+        const double chrome = 1 + 20 + 20;
         (bool Opening, DeckLane.Detail Detail)? form = null;
         foreach (var candidate in new (bool Opening, DeckLane.Detail Detail)[]
             { (true, DeckLane.Detail.Full), (false, DeckLane.Detail.Full), (false, DeckLane.Detail.Short) })

@@ -222,15 +222,15 @@ internal sealed class DeckLane : Grid
         return Ui.Tip(button, action.Title, action.Shortcut);
     }
 
-    // One visual per {State, theme version}.
-    // Keyed on both because a theme flip re-colours the same state and the old freeze would outlive it.
+    // One visual per {State, Problem, glyphs, theme version}.
+    // Keyed on the theme too because a theme flip re-colours the same state and the old freeze would outlive it.
     private void ShowGlyph(Model value)
     {
         // Listening and Speaking count as recognising, and Connecting and Finishing as running;
         // every other state is neither.
         var recognising = value.State is LaneState.Listening or LaneState.Speaking;
         var running = value.State is LaneState.Connecting or LaneState.Finishing;
-        var key = $"{value.State}|{Theme.Version}";
+        var key = $"{value.State}|{value.Problem}|{value.LiveGlyph}|{value.OffGlyph}|{Theme.Version}";
         // An unchanged key returns here, so repeated polls neither restart the spinner nor restart
         // the ring animation.
         if (key == glyphKey) { return; }

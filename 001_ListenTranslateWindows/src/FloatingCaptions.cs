@@ -159,8 +159,8 @@ sealed class FloatingCaptions : Window
     // Live under the dual-lane speech+caption arrangement: the incoming
     // caption lane owns the panel unless only the user is speaking.
     TranslationLane CurrentLane => Settings.EffectiveScenario == Scenario.InPerson
-        && (shell.Outgoing.Capturing || !shell.Incoming.Capturing
-            && shell.LastTurn == Turn.Mine)
+        && !shell.Incoming.Capturing
+        && (shell.Outgoing.Capturing || shell.LastTurn == Turn.Mine)
         ? shell.Outgoing : shell.Incoming;
     /// <summary>
     /// While locked, the hover bar stays hidden, dragging and learning are refused, and the window

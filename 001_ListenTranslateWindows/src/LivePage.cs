@@ -627,6 +627,8 @@ sealed class LivePage : Grid
     /// </summary>
     internal void RefreshDevices()
     {
+        // Render calls this with syncing already raised, so the earlier value is restored.
+        var wasSyncing = syncing;
         syncing = true;
         try
         {
@@ -654,7 +656,7 @@ sealed class LivePage : Grid
                     : Localizer.T("在会议软件里把麦克风选为“{0}”的录音端，扬声器保持耳机。只有译音会送出，你的原声不会。", (output.SelectedItem as AudioDeviceChoice)?.Name ?? outputs[0].Name);
             guidance.SetResourceReference(TextBlock.ForegroundProperty, !inPerson && outputs.Count == 0 ? "warning" : "textTertiary");
         }
-        finally { syncing = false; }
+        finally { syncing = wasSyncing; }
     }
 
     /// <summary>

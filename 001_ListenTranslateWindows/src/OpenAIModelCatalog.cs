@@ -16,7 +16,7 @@ namespace ListenTranslate.Windows;
 public sealed class OpenAIModelCatalog
 {
     /// <summary>
-    /// When null, each refresh creates a default HttpClientHandler.
+    /// When null, each refresh creates a default HttpClientHandler; a given handler is never disposed.
     /// </summary>
     private readonly HttpMessageHandler handler;
     public IReadOnlyList<string> Realtime { get; private set; } = [];
@@ -71,7 +71,7 @@ public sealed class OpenAIModelCatalog
         Changed?.Invoke();
         try
         {
-            using var client = new HttpClient(handler ?? new HttpClientHandler()) { Timeout = TimeSpan.FromSeconds(30) };
+            using var client = new HttpClient(handler ?? new HttpClientHandler(), disposeHandler: handler is null) { Timeout = TimeSpan.FromSeconds(30) };
             using var request = new HttpRequestMessage(HttpMethod.Get, "https://api.openai.com/v1/models");
             request.Headers.Authorization = new("Bearer", key);
             using var response = await client.SendAsync(request);

@@ -130,6 +130,9 @@ sealed class ScenarioPager : Grid
         // Locked, out-of-range or same-page requests only snap back.
         if (Locked || target < 0 || target >= pages.Length || target == index) { Snap(true); return; }
         Picked?.Invoke((Scenario)target);
+        // The owner answers with Show from the render it queues; one that declines leaves the
+        // index as it was, so once queued renders have run the strip snaps back.
+        Dispatcher.BeginInvoke(DispatcherPriority.ContextIdle, () => { if (index != target) Snap(true); });
     }
 
     void Snap(bool animate)
@@ -251,8 +254,8 @@ sealed class ScenarioPager : Grid
         if (!viewport.IsMouseOver || index < 0) return false;
         if (!wheelCommitted)
         {
-            // Under RTL the strip runs the other way, so a wheel-down must pull the
-            // previous page in from the left.
+            // The horizontal wheel's delta is not mirrored but the pager's coordinates are under
+            // RTL, so the sign flips and the strip still moves the way the wheel tilts.
             double direction = FlowDirection == FlowDirection.RightToLeft ? -1 : 1;
             wheelRaw += -delta * direction;
             Follow(wheelRaw);

@@ -107,7 +107,8 @@ internal static class Theme
         {
             // Only an explicit integer 0 means dark; a missing key, missing value or non-integer
             // value counts as light.
-            return Registry.CurrentUser.OpenSubKey(KeyName)?.GetValue("AppsUseLightTheme") is not int light || light != 0;
+            using var key = Registry.CurrentUser.OpenSubKey(KeyName);
+            return key?.GetValue("AppsUseLightTheme") is not int light || light != 0;
         }
         catch (Exception e) when (e is System.Security.SecurityException or UnauthorizedAccessException or IOException)
         {
