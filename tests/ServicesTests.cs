@@ -1,8 +1,8 @@
 /*
  * The Windows services under the speaking lane, the update check, the OpenAI model list and
  * activation, compiled from the app's sources: the translated-audio queue, the release manifest and
- * the model list read through a handler, and the licence service unconfigured and against a licence server on 127.0.0.1 that always refuses. No
- * test makes, stores or accepts a licence.
+ * the model list read through a handler, and the licence service unconfigured and against a
+ * licence server on 127.0.0.1 that always refuses. No test makes, stores or accepts a licence.
  */
 using System.Net;
 using System.Net.Sockets;
