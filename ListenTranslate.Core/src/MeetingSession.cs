@@ -2,7 +2,6 @@
  * Declares the enumerations a session uses: its kind, live provider, audio
  * channel, caption track, minutes state, scenario, and whose turn a line belongs to.
  */
-using System.Text.Json;
 
 namespace ListenTranslate.Core;
 

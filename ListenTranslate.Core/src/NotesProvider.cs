@@ -1,7 +1,6 @@
 /*
  * Declares notes block kinds, notes providers and service regions.
  */
-using System.Text.Json;
 
 namespace ListenTranslate.Core;
 
