@@ -177,7 +177,7 @@ public static class OpenAIRealtime
                 BinaryPrimitives.WriteInt16LittleEndian(output.AsSpan(written), (short)Math.Clamp(MathF.Round(sample, MidpointRounding.AwayFromZero), short.MinValue, short.MaxValue));
                 written += 2;
                 // Advances 2/3 of an input sample per output, which gives the 16 to 24 kHz ratio.
-                position += 1.5 / 2.25;
+                position += 2.0 / 3;
             }
             // In the example, position ends at 3.333, so 3 samples are dropped, 1 stays pending,
             // and the next call starts at 0.333.

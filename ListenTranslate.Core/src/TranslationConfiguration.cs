@@ -61,7 +61,7 @@ public sealed record TranslationConfiguration
     [JsonIgnore]
     public string NotesModelName => NotesProvider switch
     {
-        NotesProvider.OpenAI => string.IsNullOrWhiteSpace(NotesModel) ? "gpt-5-mini" : NotesModel.Trim(),
+        NotesProvider.OpenAI => string.IsNullOrWhiteSpace(NotesModel) ? OpenAIRealtime.DefaultNotesModel : NotesModel.Trim(),
         NotesProvider.Compatible => (NotesModel ?? "").Trim(),
         _ => EffectiveSummaryModel
     };

@@ -17,7 +17,7 @@ internal sealed record AudioChoices(List<AudioDeviceChoice> Microphones, List<Au
         var renderers = AudioDevices.Safe(DataFlow.Render);
         var virtualSpeakers = renderers.Where(x => x.Virtual).ToList();
         var physicalSpeakers = renderers.Where(x => !x.Virtual).ToList();
-        var systemChoices = new List<AudioDeviceChoice> { new("all-physical-speakers", Localizer.T("所有扬声器与耳机（排除虚拟译音设备）"), false) };
+        var systemChoices = new List<AudioDeviceChoice> { new(AudioDevices.AllSpeakers, Localizer.T("所有扬声器与耳机（排除虚拟译音设备）"), false) };
         systemChoices.AddRange(physicalSpeakers);
         // Becomes true only when an empty id is filled; ids that are already set are never
         // replaced.

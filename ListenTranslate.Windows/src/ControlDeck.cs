@@ -119,17 +119,17 @@ internal sealed class ControlDeck : Border
             {
                 adjacent.Add(new DeckLane.Action(
                     incoming.Phase == LanePhase.Connecting ? Localizer.T("取消") : Localizer.T("暂停"),
-                    "\uE769", "Ctrl+L", false, () => shell.ToggleListenAsync(), true));
+                    Glyph.Pause, "Ctrl+L", false, () => shell.ToggleListenAsync(), true));
             }
             else if (outgoing.Capturing)
             {
                 adjacent.Add(new DeckLane.Action(
-                    Localizer.T("轮次|对方说"), "\uE7F5", "Ctrl+T", false, () => shell.StartAsync(incoming), true));
+                    Localizer.T("轮次|对方说"), Glyph.Hearing, "Ctrl+T", false, () => shell.StartAsync(incoming), true));
             }
             else
             {
                 adjacent.Add(new DeckLane.Action(
-                    Localizer.T("轮次|对方说"), "\uE7F5", "Ctrl+L", true, () => shell.StartAsync(incoming), true));
+                    Localizer.T("轮次|对方说"), Glyph.Hearing, "Ctrl+L", true, () => shell.StartAsync(incoming), true));
             }
         }
         else if (owned || state is LaneState.Finishing)
@@ -139,7 +139,7 @@ internal sealed class ControlDeck : Border
             var label = incoming.Phase == LanePhase.Connecting ? Localizer.T("取消")
                 : state is LaneState.Finishing ? Localizer.T("正在收尾")
                 : Localizer.T("暂停");
-            adjacent.Add(new DeckLane.Action(label, incoming.Phase == LanePhase.Connecting ? "\uE711" : "\uE769",
+            adjacent.Add(new DeckLane.Action(label, incoming.Phase == LanePhase.Connecting ? Glyph.Close : Glyph.Pause,
                 "Ctrl+L", false, () => shell.ToggleListenAsync(), state is not LaneState.Finishing && !shell.Ending));
         }
         else
@@ -150,7 +150,7 @@ internal sealed class ControlDeck : Border
                 : LaneStates.IsProblem(state) ? Localizer.T("重试")
                 : state == LaneState.Paused ? Localizer.T("继续听译")
                 : Localizer.T("开始听译");
-            adjacent.Add(new DeckLane.Action(label, LaneStates.IsProblem(state) ? "\uE72C" : "\uE768", "Ctrl+L", idle, () => shell.ToggleListenAsync(), !shell.Ending && !shell.Quitting));
+            adjacent.Add(new DeckLane.Action(label, LaneStates.IsProblem(state) ? Glyph.Refresh : Glyph.Play, "Ctrl+L", idle, () => shell.ToggleListenAsync(), !shell.Ending && !shell.Quitting));
         }
 
         // The level is passed only in the Listening state and is null otherwise.
@@ -163,8 +163,8 @@ internal sealed class ControlDeck : Border
             source,
             detail,
             false,
-            "\uE7F5",
-            "\uE7F5",
+            Glyph.Hearing,
+            Glyph.Hearing,
             state,
             null,
             adjacent));
@@ -181,7 +181,7 @@ internal sealed class ControlDeck : Border
 
         var meeting = Settings.EffectiveScenario == Scenario.OnlineMeeting;
         var qualifier = meeting ? Localizer.T("会议声音") : Localizer.T("电脑声音");
-        if (Settings.SpeakersId == "all-physical-speakers")
+        if (Settings.SpeakersId == AudioDevices.AllSpeakers)
         {
             return (meeting ? Localizer.T("会议声音 · 这台电脑播放的全部声音") : Localizer.T("电脑声音 · 这台电脑播放的全部声音"), qualifier);
         }
@@ -252,10 +252,10 @@ internal sealed class ControlDeck : Border
         // end or cancel.
         if (owned)
         {
-            primary = new DeckLane.Action(Localizer.T("立即静音"), "\uE74F", "Ctrl+.", false, () => shell.MuteAsync(), true);
+            primary = new DeckLane.Action(Localizer.T("立即静音"), Glyph.Mute, "Ctrl+.", false, () => shell.MuteAsync(), true);
             optional.Add(new DeckLane.Action(
                 outgoing.Phase == LanePhase.Connecting ? Localizer.T("取消") : Localizer.T("结束发言"),
-                "\uE71A", "Ctrl+Shift+L", false, () => shell.ToggleSpeakAsync(), true));
+                Glyph.Stop, "Ctrl+Shift+L", false, () => shell.ToggleSpeakAsync(), true));
         }
         else
         {
@@ -273,7 +273,7 @@ internal sealed class ControlDeck : Border
             var startTurn = incoming.Phase == LanePhase.Listening || (inPerson && !incomingLive);
             optional.Add(new DeckLane.Action(
                 label,
-                LaneStates.IsProblem(state) ? "\uE72C" : "\uE720",
+                LaneStates.IsProblem(state) ? Glyph.Refresh : Glyph.Microphone,
                 inPerson ? incomingLive ? "Ctrl+T" : "Ctrl+Shift+L" : "Ctrl+Shift+L",
                 startTurn,
                 () =>
@@ -301,8 +301,8 @@ internal sealed class ControlDeck : Border
             detail,
             fit,
             needsVirtual,
-            "\uE720",
-            "\uEC54",
+            Glyph.Microphone,
+            Glyph.MicOff,
             state,
             primary,
             optional));

@@ -106,7 +106,7 @@ internal sealed class ConversationThread : Grid
         // Overlays the bottom-right corner and starts collapsed; SetFollowing shows it only while
         // the reader is away from the newest line.
         jump = Styled<Button>(new Button { Content = Row(6,
-            Icon("\uE74B", 12, "onAccent"),
+            Icon(Glyph.Down, 12, "onAccent"),
             new TextBlock { Text = Localizer.T("回到最新") }) }, "JumpButton");
         Tip(jump, Localizer.T("回到最新"), "Ctrl+↓");
         jump.HorizontalAlignment = HorizontalAlignment.Right;

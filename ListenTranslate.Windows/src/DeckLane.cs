@@ -249,7 +249,7 @@ internal sealed class DeckLane : Grid
         mark.Content = running
             ? (System.Windows.FrameworkElement)Motion.Spinner("barText", 16)
             : (value.Problem
-                ? Ui.Icon("\uE7BA", 15, "warning")
+                ? Ui.Icon(Glyph.Warning, 15, "warning")
                 : Ui.Icon(recognising || value.State == LaneState.Idle || value.LiveGlyph == value.OffGlyph
                     ? value.LiveGlyph : value.OffGlyph, 15, recognising ? tint : "barSecondary"));
         // The live-state ring breathes; the running ring is the spinner. Reduced motion holds a steady ring.

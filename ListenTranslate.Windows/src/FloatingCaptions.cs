@@ -282,7 +282,7 @@ sealed class FloatingCaptions : Window
     /// </summary>
     static string StyleGlyph(OverlayStyle style) => style switch
     {
-        OverlayStyle.Subtitles => "\uED1E",
+        OverlayStyle.Subtitles => Glyph.Subtitles,
         OverlayStyle.Transcript => "\uE90D",
         OverlayStyle.Ticker => "\uE738",
         _ => "\uE90E"
@@ -447,9 +447,9 @@ sealed class FloatingCaptions : Window
             Persist();
         };
         // Font steps of 2 points; Resize clamps the result.
-        smallerButton = Ui.IconButton("\uE71F", Localizer.T("缩小字幕"), () => Resize(-2));
-        largerButton = Ui.IconButton("\uE8A3", Localizer.T("放大字幕"), () => Resize(2));
-        appearanceButton = Ui.IconButton("\uE9E9", VocabularyText.Get("字幕与外观", "Captions and appearance"),
+        smallerButton = Ui.IconButton(Glyph.Smaller, Localizer.T("缩小字幕"), () => Resize(-2));
+        largerButton = Ui.IconButton(Glyph.Larger, Localizer.T("放大字幕"), () => Resize(2));
+        appearanceButton = Ui.IconButton(Glyph.Equalizer, VocabularyText.Get("字幕与外观", "Captions and appearance"),
             ChooseAppearance);
         opacity = new Slider
         {
@@ -483,17 +483,17 @@ sealed class FloatingCaptions : Window
         // Locking lets clicks pass through to the window beneath.
         lockButton = Ui.Tip(Ui.Styled(new ToggleButton
         {
-            Content = "\uE72E",
+            Content = Glyph.Lock,
             Focusable = false,
             IsChecked = Locked
         }, "IconToggle"), Localizer.T("锁定：点击穿透到下方窗口"), "Ctrl+Shift+K");
         // The handler reads the toggle's new state, so the button and the Locked property stay in
         // step.
         lockButton.Click += (_, _) => SetLocked(lockButton.IsChecked == true);
-        var learnButton = Ui.IconButton("\uE82D",
+        var learnButton = Ui.IconButton(Glyph.Dictionary,
             VocabularyText.Get("选词学习（翻译会继续）", "Learn an expression (translation continues)"),
             InspectLatest);
-        var closeButton = Ui.IconButton("\uE711", Localizer.T("关闭悬浮字幕（不会停止听译）"), Hide);
+        var closeButton = Ui.IconButton(Glyph.Close, Localizer.T("关闭悬浮字幕（不会停止听译）"), Hide);
         // None of the bar's controls can take keyboard focus, in line with the window never being
         // activated.
         foreach (var button in new Control[]

@@ -40,7 +40,7 @@ internal static class Glyph
     /// A property rather than a constant, so a change in Localizer.IsRightToLeft while running
     /// affects later reads.
     /// </summary>
-    public static string Next => Localizer.IsRightToLeft ? "\uE72B" : "\uE72A";
+    public static string Next => Localizer.IsRightToLeft ? Back : Forward;
     public const string Back = "\uE72B";
     public const string Down = "\uE74B";
     public const string Info = "\uE946";

@@ -198,7 +198,7 @@ internal sealed class LibraryPage : Grid
             VerticalAlignment = VerticalAlignment.Center,
             Children =
             {
-                Ui.Icon("\uE8F1", 28, "textTertiary"),
+                Ui.Icon(Glyph.Library, 28, "textTertiary"),
                 Ui.Spaced(Ui.Text(Localizer.T("开始听译后，原文与译文会自动保存在这里。结束后可生成课堂笔记或会议纪要。"), "type.callout"), top: 10, bottom: 10),
                 Ui.Button(Localizer.T("开始听译"), () => { shell.Navigate(Page.Live); shell.ToggleListenAsync(); }, style: "PrimaryButton"),
             },

@@ -132,9 +132,9 @@ sealed class LivePage : Grid
 
         tabs = new();
         tabs.Picked += Pick;
-        (floating, floatingLabel) = ToolLink<ToggleButton>("\uEE49", Localizer.T("悬浮字幕"), "Ctrl+Shift+F");
+        (floating, floatingLabel) = ToolLink<ToggleButton>(Glyph.PiP, Localizer.T("悬浮字幕"), "Ctrl+Shift+F");
         floating.Click += (_, _) => shell.Floating.Toggle();
-        (audio, audioLabel) = ToolLink<Button>("\uE9E9", Localizer.T("音频设置"));
+        (audio, audioLabel) = ToolLink<Button>(Glyph.Equalizer, Localizer.T("音频设置"));
         // The same button opens and closes the popup; an outside click also closes it because
         // StaysOpen is false.
         audio.Click += (_, _) => inspector.IsOpen = !inspector.IsOpen;
@@ -160,7 +160,7 @@ sealed class LivePage : Grid
         SetRow(divider, 1);
         Children.Add(divider);
 
-        pencil = (IconText)Ui.Icon("\uE70F", 12, "textTertiary");
+        pencil = (IconText)Ui.Icon(Glyph.Edit, 12, "textTertiary");
         // Hidden rather than Collapsed keeps the pencil's space reserved, so the title does not
         // shift when hovering shows it.
         pencil.Visibility = Visibility.Hidden;
@@ -225,7 +225,7 @@ sealed class LivePage : Grid
             Ui.Tip(originalToggle, showOriginal ? Localizer.T("隐藏原文") : Localizer.T("显示原文"));
             RenderThread();
         };
-        copy = Ui.IconButton("\uE8C8", Localizer.T("复制字幕"), () => CopyCaptions());
+        copy = Ui.IconButton(Glyph.Copy, Localizer.T("复制字幕"), () => CopyCaptions());
         Ui.Styled(listenSource, "ChipCombo");
         Ui.Styled(listenTarget, "ChipCombo");
         Tip(listenSource, Localizer.T("对方说的语言"));
@@ -270,11 +270,11 @@ sealed class LivePage : Grid
         SetRow(deck, 5);
         Children.Add(deck);
 
-        flag = QuietAction("\uE734", Localizer.T("标记此刻"), "Ctrl+B", shell.Flag);
+        flag = QuietAction(Glyph.Star, Localizer.T("标记此刻"), "Ctrl+B", shell.Flag);
         flag.SetResourceReference(Control.ForegroundProperty, "flag");
         // The returned task is discarded; the finish button is disabled during ending through
         // Render instead.
-        finish = QuietAction("\uE73E", Localizer.T("结束并生成笔记"), "Ctrl+Shift+E", () => _ = shell.FinishAsync());
+        finish = QuietAction(Glyph.Check, Localizer.T("结束并生成笔记"), "Ctrl+Shift+E", () => _ = shell.FinishAsync());
         Ui.Ink(flagged, "flag");
         Ui.Tip(usage, Localizer.T("服务报告的用量；价格以供应商为准，此处不估算费用。"));
         var state = Ui.Row(16, usage, flagged, saving);
@@ -807,10 +807,10 @@ sealed class LivePage : Grid
             {
                 var (kind, glyph, heading, actions) = state switch
                 {
-                    LaneState.Disconnected => (BannerKind.Warning, "\uF384", Localizer.T("连接中断，已识别的内容都已保存"), new List<(string, Action)> { (Localizer.T("检查网络"), () => Ui.Open("ms-settings:network-status")) }),
-                    LaneState.NeedsPermission => (BannerKind.Danger, "\uE72E", Localizer.T("需要麦克风权限"), new List<(string, Action)> { (Localizer.T("打开 Windows 隐私设置"), () => Ui.Open("ms-settings:privacy-microphone")) }),
-                    LaneState.DeviceProblem => (BannerKind.Warning, "\uE8AB", Localizer.T("音频设备有变化"), new List<(string, Action)> { (Localizer.T("选择设备"), () => inspector.IsOpen = true), (Localizer.T("刷新"), shell.NotifyDevicesChanged) }),
-                    _ => (BannerKind.Danger, "\uE7BA", Localizer.T("无法启动"), new List<(string, Action)> { (Localizer.T("打开 API 设置"), () => shell.Navigate(Page.Settings, "api")) })
+                    LaneState.Disconnected => (BannerKind.Warning, Glyph.Disconnected, Localizer.T("连接中断，已识别的内容都已保存"), new List<(string, Action)> { (Localizer.T("检查网络"), () => Ui.Open("ms-settings:network-status")) }),
+                    LaneState.NeedsPermission => (BannerKind.Danger, Glyph.Permission, Localizer.T("需要麦克风权限"), new List<(string, Action)> { (Localizer.T("打开 Windows 隐私设置"), () => Ui.Open("ms-settings:privacy-microphone")) }),
+                    LaneState.DeviceProblem => (BannerKind.Warning, Glyph.Route, Localizer.T("音频设备有变化"), new List<(string, Action)> { (Localizer.T("选择设备"), () => inspector.IsOpen = true), (Localizer.T("刷新"), shell.NotifyDevicesChanged) }),
+                    _ => (BannerKind.Danger, Glyph.Error, Localizer.T("无法启动"), new List<(string, Action)> { (Localizer.T("打开 API 设置"), () => shell.Navigate(Page.Settings, "api")) })
                 };
                 // The key includes the lane direction, state and error text, so a new error
                 // message on the same lane produces a new banner.
@@ -821,7 +821,7 @@ sealed class LivePage : Grid
             }
             if (lane.Notice is { } notice)
             {
-                banners.Add(($"{lane.Outgoing}|notice|{notice}", () => new Banner(BannerKind.Warning, "\uE946", who, notice, [], lane.ClearNotice)));
+                banners.Add(($"{lane.Outgoing}|notice|{notice}", () => new Banner(BannerKind.Warning, Glyph.Info, who, notice, [], lane.ClearNotice)));
             }
         }
 
@@ -1015,8 +1015,8 @@ sealed class LivePage : Grid
                 var button = new RadioButton
                 {
                     GroupName = group,
-                    Content = Ui.Row(7, Ui.Icon(scene switch { Scenario.InPerson => "\uE716", Scenario.OnlineMeeting => "\uE714",
-                        _ => "\uE7BE" }, 14), new TextBlock { Text = ScenarioName(scene) }),
+                    Content = Ui.Row(7, Ui.Icon(scene switch { Scenario.InPerson => Glyph.People, Scenario.OnlineMeeting => Glyph.Video,
+                        _ => Glyph.Education }, 14), new TextBlock { Text = ScenarioName(scene) }),
                     Margin = new(0, 0, 30, 0),
                 };
                 Ui.Styled(button, "Tab");

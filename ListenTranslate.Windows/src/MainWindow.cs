@@ -174,8 +174,8 @@ public partial class MainWindow : Window
         // Each entry holds the target page, a glyph, a label, and a shortcut shown in the tooltip.
         var items = new (Page, string, string, string)[]
         {
-            (Page.Live, "\uE9D9", Localizer.T("实时"), "Ctrl+1"), (Page.Library, "\uE8F1", Localizer.T("资料库"), "Ctrl+2"),
-            (Page.Glossary, "\uE82D", Localizer.T("术语表"), "Ctrl+3"), (Page.Vocabulary, "\uE8F1", Localizer.T("生词库"), "Ctrl+4"), (Page.Settings, "\uE713", Localizer.T("设置"), "Ctrl+,")
+            (Page.Live, "\uE9D9", Localizer.T("实时"), "Ctrl+1"), (Page.Library, Glyph.Library, Localizer.T("资料库"), "Ctrl+2"),
+            (Page.Glossary, Glyph.Dictionary, Localizer.T("术语表"), "Ctrl+3"), (Page.Vocabulary, "\uE8F1", Localizer.T("生词库"), "Ctrl+4"), (Page.Settings, Glyph.Settings, Localizer.T("设置"), "Ctrl+,")
         };
         foreach (var (target, icon, text, shortcut) in items)
         {
@@ -301,18 +301,18 @@ public partial class MainWindow : Window
     {
         var list = new List<(string Key, Func<Banner> Make)>();
         var update = Updates.Available;
-        if (update is not null) list.Add(($"update:{update.Build}", () => new Banner(BannerKind.Info, "\uE946",
+        if (update is not null) list.Add(($"update:{update.Build}", () => new Banner(BannerKind.Info, Glyph.Info,
             Localizer.T("有新版本 {0}（{1}）可用。", update.Version, update.Build), Localizer.T("先结束并保存当前记录，再下载更新。你的设置和记录会保留。"),
             (Localizer.T("下载更新"), () => Ui.Open(update.DownloadUrl.AbsoluteUri)), () => Dismiss($"update:{update.Build}"))));
         // A meeting storage error takes precedence over a settings load error.
         var storage = Meetings.Error ?? Settings.LoadError;
-        if (storage is not null) list.Add(($"storage:{storage}", () => new Banner(BannerKind.Danger, "\uE7BA", Localizer.T("记录保存遇到问题"), storage, (Localizer.T("打开记录文件夹"), () => Ui.Open(Meetings.Repository.DirectoryPath)), () => Dismiss($"storage:{storage}"))));
+        if (storage is not null) list.Add(($"storage:{storage}", () => new Banner(BannerKind.Danger, Glyph.Error, Localizer.T("记录保存遇到问题"), storage, (Localizer.T("打开记录文件夹"), () => Ui.Open(Meetings.Repository.DirectoryPath)), () => Dismiss($"storage:{storage}"))));
         // Hidden on the settings page, where the key is entered; it has no close action, so it
         // stays until a key is set.
-        if (string.IsNullOrWhiteSpace(Settings.LiveKey) && page is not Page.Settings) list.Add(("key", () => new Banner(BannerKind.Info, "\uE946", Localizer.T("连接你的 API 后即可开始"), Settings.Configuration.LiveProvider == LiveProvider.OpenAI ? Localizer.T("听译使用你自己的 OpenAI API Key，用量由 OpenAI 计费。") : Localizer.T("听译使用你自己的阿里云百炼 API Key，用量由阿里云计费。"), (Localizer.T("设置 API"), () => Navigate(Page.Settings, "api")), null)));
+        if (string.IsNullOrWhiteSpace(Settings.LiveKey) && page is not Page.Settings) list.Add(("key", () => new Banner(BannerKind.Info, Glyph.Info, Localizer.T("连接你的 API 后即可开始"), Settings.Configuration.LiveProvider == LiveProvider.OpenAI ? Localizer.T("听译使用你自己的 OpenAI API Key，用量由 OpenAI 计费。") : Localizer.T("听译使用你自己的阿里云百炼 API Key，用量由阿里云计费。"), (Localizer.T("设置 API"), () => Navigate(Page.Settings, "api")), null)));
         // Shown only once both lanes are inactive; closing it clears systemPause, which forgets
         // which lanes to resume.
-        if (systemPause is { } paused && !Incoming.Active && !Outgoing.Active) list.Add(("pause", () => new Banner(BannerKind.Info, "\uE769", Localizer.T("电脑休眠或锁屏时已暂停并保存"), Localizer.T("已识别的内容都已保存，可以继续。"), (Localizer.T("继续听译"), () => { _ = ResumeAfterPauseAsync(paused); }), () => { systemPause = null; RequestRender(); })));
+        if (systemPause is { } paused && !Incoming.Active && !Outgoing.Active) list.Add(("pause", () => new Banner(BannerKind.Info, Glyph.Pause, Localizer.T("电脑休眠或锁屏时已暂停并保存"), Localizer.T("已识别的内容都已保存，可以继续。"), (Localizer.T("继续听译"), () => { _ = ResumeAfterPauseAsync(paused); }), () => { systemPause = null; RequestRender(); })));
         var keys = list.Where(x => !dismissed.Contains(x.Key)).Select(x => x.Key).ToArray();
         if (banners.Tag is string[] existing && existing.SequenceEqual(keys)) return;
         banners.Tag = keys; banners.Children.Clear();
@@ -635,5 +635,11 @@ public partial class MainWindow : Window
         else { if (lanes.One) await StartAsync(Incoming); if (lanes.Two) await StartAsync(Outgoing); }
     }
 
+    [DllImport("user32.dll")]
+    private static extern bool RegisterHotKey(IntPtr window, int id, uint modifiers, uint key);
+    [DllImport("user32.dll")]
+    private static extern bool UnregisterHotKey(IntPtr window, int id);
+    private const int HotkeyId = 0x4c54;
+    private const uint ModControl = 0x0002, ModShift = 0x0004, ModNoRepeat = 0x4000, VkK = 0x4B;
+    private const int WmHotKey = 0x0312, WmMouseHWheel = 0x020E;
 }
-public partial class MainWindow { [DllImport("user32.dll")] private static extern bool RegisterHotKey(IntPtr window, int id, uint modifiers, uint key); [DllImport("user32.dll")] private static extern bool UnregisterHotKey(IntPtr window, int id); private const int HotkeyId = 0x4c54; private const uint ModControl = 0x0002, ModShift = 0x0004, ModNoRepeat = 0x4000, VkK = 0x4B; private const int WmHotKey = 0x0312, WmMouseHWheel = 0x020E; }

@@ -72,7 +72,7 @@ public sealed class OpenAIModelCatalog
         try
         {
             using var client = new HttpClient(handler ?? new HttpClientHandler(), disposeHandler: handler is null) { Timeout = TimeSpan.FromSeconds(30) };
-            using var request = new HttpRequestMessage(HttpMethod.Get, "https://api.openai.com/v1/models");
+            using var request = new HttpRequestMessage(HttpMethod.Get, OpenAIModels.ListURL);
             request.Headers.Authorization = new("Bearer", key);
             using var response = await client.SendAsync(request);
             if (!response.IsSuccessStatusCode) throw new HttpRequestException("HTTP " + ((int)response.StatusCode).ToString(System.Globalization.CultureInfo.InvariantCulture));

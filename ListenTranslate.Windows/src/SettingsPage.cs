@@ -224,7 +224,7 @@ namespace ListenTranslate.Windows {
 			// change.
 			model.SelectionChanged += (_, _) => Help();
 			// A forced refresh bypasses the staleness check that RefreshCatalog(false) relies on.
-			refresh = Ui.IconButton("\uE72C", Localizer.T("从 OpenAI 刷新模型列表"), () => RefreshCatalog(true));
+			refresh = Ui.IconButton(Glyph.Refresh, Localizer.T("从 OpenAI 刷新模型列表"), () => RefreshCatalog(true));
 			regionRow = Row(Localizer.T("服务地域"), region, Localizer.T("需与 API Key 的地域一致。"));
 			qwenKeyRow = Row(Localizer.T("百炼 API Key"), key, null, qwenKeyHint);
 			modelRow = Row(Localizer.T("实时模型"), model, null, modelHelp);
@@ -258,7 +258,7 @@ namespace ListenTranslate.Windows {
 			}
 			AutomationProperties.SetName(notesModel, Localizer.T("模型"));
 			AutomationProperties.SetName(notesEndpoint, Localizer.T("接口地址"));
-			suggest = Ui.IconButton("\uE74B", Localizer.T("OpenAI 当前可用的模型"), Suggest);
+			suggest = Ui.IconButton(Glyph.Down, Localizer.T("OpenAI 当前可用的模型"), Suggest);
 			openNotesModel = Ui.Row(4, Placeholder(notesModel, notesExample), suggest);
 			// Both editors share one grid cell; ShowNotes makes exactly one visible, the fixed
 			// list for Qwen and the free-text model otherwise.
@@ -524,8 +524,8 @@ namespace ListenTranslate.Windows {
 		private void ShowKeys() {
 			// Shows only whether a non-empty key is stored for the file, never the key itself.
 			string Saved(string file) => Settings.SavedKey(file).Length > 0 ? Localizer.T("已加密保存，留空不替换") : Localizer.T("尚未填写");
-			qwenKeyHint.Text = Saved("api-key.dat");
-			openAIKeyHint.Text = Saved("openai-key.dat");
+			qwenKeyHint.Text = Saved(AppSettings.QwenKeyFile);
+			openAIKeyHint.Text = Saved(AppSettings.OpenAIKeyFile);
 			// The notes hint follows the notes key file for the current on-screen providers, which
 			// may match one of the two files above.
 			notesKeyHint.Text = Saved(AppSettings.NotesKeyFile(Providers()));
@@ -558,7 +558,7 @@ namespace ListenTranslate.Windows {
 			// Prefers a typed OpenAI key, then a typed notes key when the notes service is OpenAI,
 			// then the stored OpenAI key. Keys are trimmed and empty ones skipped.
 			var pending = new[] { openAIKey.Password, notesService.SelectedIndex == 1 ? notesKey.Password : "" }.Select(x => x.Trim()).FirstOrDefault(x => x.Length > 0);
-			var existing = pending ?? Settings.SavedKey("openai-key.dat");
+			var existing = pending ?? Settings.SavedKey(AppSettings.OpenAIKeyFile);
 			// A non-forced call refreshes only when stale; neither call is awaited, and results
 			// arrive through Catalog.Changed.
 			if (!force) {
@@ -616,7 +616,7 @@ namespace ListenTranslate.Windows {
 				var separate = AppSettings.NotesKeyFile(profile) != AppSettings.LiveKeyFile(profile);
 				// True only when a typed OpenAI key is about to be stored, either as the live key
 				// or as the separate notes key; that forces a catalog reload after saving.
-				var newOpenAIKey = (AppSettings.LiveKeyFile(profile) == "openai-key.dat" && liveBox.Password.Trim().Length > 0) || (separate && AppSettings.NotesKeyFile(profile) == "openai-key.dat" && notesKey.Password.Trim().Length > 0);
+				var newOpenAIKey = (AppSettings.LiveKeyFile(profile) == AppSettings.OpenAIKeyFile && liveBox.Password.Trim().Length > 0) || (separate && AppSettings.NotesKeyFile(profile) == AppSettings.OpenAIKeyFile && notesKey.Password.Trim().Length > 0);
 				var previous = Settings.Configuration;
 				// Assigned before SaveAsync so the save writes the new configuration; the catch
 				// restores the previous one if writing fails.
