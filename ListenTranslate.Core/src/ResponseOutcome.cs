@@ -19,8 +19,7 @@ public static class ResponseOutcome
 
     public static bool IsInterrupted(JsonElement message)
     {
-        var status = Status(message);
-        return status is "cancelled" or "canceled" or "incomplete" or "failed";
+        return Status(message) is "cancelled" or "canceled" or "incomplete" or "failed";
     }
 
     // An interrupted response.done matches either by its response id or by an

@@ -161,8 +161,7 @@ public sealed class AudioCaptureEngine : IAsyncDisposable {
                 // That exception becomes the channel error instead of a silent loss of audio.
                 buffer = new BufferedWaveProvider(capture.WaveFormat) { BufferDuration = TimeSpan.FromSeconds(2), ReadFully = true, DiscardOnBufferOverflow = false };
                 var downmix = new Downmix(buffer.ToSampleProvider());
-                ISampleProvider resampled = downmix.WaveFormat.SampleRate == 16000 ? downmix : new WdlResamplingSampleProvider(downmix, 16000);
-                Samples = resampled;
+                Samples = downmix.WaveFormat.SampleRate == 16000 ? downmix : new WdlResamplingSampleProvider(downmix, 16000);
                 capture.DataAvailable += (_, args) => { try { buffer.AddSamples(args.Buffer, 0, args.BytesRecorded); } catch (Exception ex) { Interlocked.CompareExchange(ref error, ex, null); } };
                 capture.RecordingStopped += (_, args) => { if (!expectedStop) Interlocked.CompareExchange(ref error, args.Exception ?? new InvalidOperationException(Core.Localizer.T("音频设备已停止。")), null); Stopped.TrySetResult(); };
             } catch { try { owned?.Dispose(); } finally { device.Dispose(); } throw; }

@@ -247,7 +247,7 @@ internal sealed class DeckLane : Grid
         // is shown when recognising, when the state is Idle, or when both glyphs are equal, and
         // OffGlyph is shown in every other case; for example, Idle shows LiveGlyph in barSecondary.
         mark.Content = running
-            ? (System.Windows.FrameworkElement)Motion.Spinner("barText", 16)
+            ? Motion.Spinner("barText", 16)
             : (value.Problem
                 ? Ui.Icon(Glyph.Warning, 15, "warning")
                 : Ui.Icon(recognising || value.State == LaneState.Idle || value.LiveGlyph == value.OffGlyph

@@ -335,7 +335,7 @@ internal sealed class LibraryPage : Grid
                 };
             var detail = Ui.Row(6,
                 Ui.Text($"{row.StartedAt.ToLocalTime():HH:mm} · {Kind(row)} · {status}", "type.caption"));
-            if (row.Bookmarks is { Count: > 0 } bookmarks) ((StackPanel)detail).Children.Add(Ui.Ink(Ui.Text("★ " + bookmarks.Count, "type.caption"), "flag"));
+            if (row.Bookmarks is { Count: > 0 } bookmarks) detail.Children.Add(Ui.Ink(Ui.Text("★ " + bookmarks.Count, "type.caption"), "flag"));
             // Sharing the "library" group keeps one row checked; IsChecked is set before the
             // Checked handler is attached, so building the list does not re-select.
             var entry = Ui.Styled(new RadioButton

@@ -160,7 +160,7 @@ sealed class LivePage : Grid
         SetRow(divider, 1);
         Children.Add(divider);
 
-        pencil = (IconText)Ui.Icon(Glyph.Edit, 12, "textTertiary");
+        pencil = Ui.Icon(Glyph.Edit, 12, "textTertiary");
         // Hidden rather than Collapsed keeps the pencil's space reserved, so the title does not
         // shift when hovering shows it.
         pencil.Visibility = Visibility.Hidden;

@@ -287,7 +287,7 @@ public partial class MainWindow : Window
     private void Count()
     {
         var id = Meetings.Active?.Id;
-        if (elapsedRecord != id) { elapsedRecord = Meetings.Active?.Id; Elapsed = TimeSpan.Zero; }
+        if (elapsedRecord != id) { elapsedRecord = id; Elapsed = TimeSpan.Zero; }
         var now = tick.Elapsed; tick.Restart();
         if (Incoming.Phase == LanePhase.Listening || Outgoing.Phase == LanePhase.Listening) Elapsed += now;
     }

@@ -79,9 +79,8 @@ public sealed class OpenAIModelCatalog
             var json = await response.Content.ReadAsStringAsync();
             using var document = JsonDocument.Parse(json);
             // Items lacking an id, or whose id is not a string, are dropped.
-            var ids = document.RootElement.GetProperty("data").EnumerateArray()
-                .Where(item => item.TryGetProperty("id", out _)).Select(item => item.GetProperty("id").GetString()).OfType<string>();
-            var all = ids.ToArray();
+            var all = document.RootElement.GetProperty("data").EnumerateArray()
+                .Where(item => item.TryGetProperty("id", out _)).Select(item => item.GetProperty("id").GetString()).OfType<string>().ToArray();
             // Realtime ids are deduplicated and sorted ordinally; notes come from
             // OpenAIModels.Parse, newest first.
             var realtime = all.Where(OpenAIModels.IsRealtime).Distinct(StringComparer.Ordinal).Order(StringComparer.Ordinal).ToArray();

@@ -60,11 +60,7 @@ sealed class ScenarioPager : Grid
     {
         RowDefinitions.Add(new());
         RowDefinitions.Add(new() { Height = GridLength.Auto });
-        pages = [.. content.Select(page =>
-        {
-            var cell = new Grid { Children = { page }, Margin = new(0, 0, Gap, 0) };
-            return cell;
-        })];
+        pages = [.. content.Select(page => new Grid { Children = { page }, Margin = new(0, 0, Gap, 0) })];
         foreach (Grid page in pages) strip.Children.Add(page);
         strip.RenderTransform = shift;
         strip.HorizontalAlignment = HorizontalAlignment.Left;

@@ -6,7 +6,6 @@
 using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.Runtime.InteropServices;
-using Drawing = System.Drawing.Drawing2D.SmoothingMode;
 using ListenTranslate.Core;
 
 namespace ListenTranslate.Windows;
@@ -45,7 +44,7 @@ internal static class TrayIcons
         using var bitmap = new Bitmap(32, 32);
         using (var graphics = Graphics.FromImage(bitmap))
         {
-            graphics.SmoothingMode = Drawing.AntiAlias;
+            graphics.SmoothingMode = SmoothingMode.AntiAlias;
             graphics.Clear(Color.Transparent);
             using var fill = new SolidBrush(color);
             using var paper = new SolidBrush(Color.White);
