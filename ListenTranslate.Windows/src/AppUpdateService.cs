@@ -46,9 +46,9 @@ internal sealed class AppUpdateService : IDisposable
         Busy = true; Message = Localizer.T("正在检查更新…"); Changed?.Invoke();
         try
         {
-            var releaseAll = await AppRelease.FetchAsync(http);
-            Available = releaseAll.IsNewer(Version, Build) ? releaseAll : null;
-            Message = Available is null ? Localizer.T("已是最新版本。") : Localizer.T("有新版本 {0}（{1}）可用。", releaseAll.Version, releaseAll.Build);
+            var release = await AppRelease.FetchAsync(http);
+            Available = release.IsNewer(Version, Build) ? release : null;
+            Message = Available is null ? Localizer.T("已是最新版本。") : Localizer.T("有新版本 {0}（{1}）可用。", release.Version, release.Build);
         }
         catch (Exception ex) when (ex is HttpRequestException or IOException or OperationCanceledException or JsonException or InvalidOperationException or KeyNotFoundException or FormatException or ArgumentException)
         {

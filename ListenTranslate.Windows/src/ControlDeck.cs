@@ -89,7 +89,7 @@ internal sealed class ControlDeck : Border
         var incoming = shell.Incoming;
         var outgoing = shell.Outgoing;
         var state = incoming.State;
-        var live = Settings.EffectiveScenario == Scenario.InPerson;
+        var inPerson = Settings.EffectiveScenario == Scenario.InPerson;
         var owned = incoming.Phase is LanePhase.Connecting or LanePhase.Listening;
         // Example: the incoming lane is Active but not in the Connecting or Listening phase, and the
         // outgoing lane is inactive; the second clause makes idle true.
@@ -108,27 +108,27 @@ internal sealed class ControlDeck : Border
             : null;
         var (source, detail) = ListenSource();
 
-        var adjacent = new List<DeckLane.Action>();
+        var buttons = new List<DeckLane.Action>();
         // In the in-person scenario the listen lane's one action depends on whether it owns the
         // turn, or else whether the speak lane is capturing. If the speak lane is capturing, the
         // action uses Ctrl+T and its fourth flag is false; otherwise it uses Ctrl+L and the flag
         // is true.
-        if (live)
+        if (inPerson)
         {
             if (owned)
             {
-                adjacent.Add(new DeckLane.Action(
+                buttons.Add(new DeckLane.Action(
                     incoming.Phase == LanePhase.Connecting ? Localizer.T("取消") : Localizer.T("暂停"),
                     Glyph.Pause, "Ctrl+L", false, () => shell.ToggleListenAsync(), true));
             }
             else if (outgoing.Capturing)
             {
-                adjacent.Add(new DeckLane.Action(
+                buttons.Add(new DeckLane.Action(
                     Localizer.T("轮次|对方说"), Glyph.Hearing, "Ctrl+T", false, () => shell.StartAsync(incoming), true));
             }
             else
             {
-                adjacent.Add(new DeckLane.Action(
+                buttons.Add(new DeckLane.Action(
                     Localizer.T("轮次|对方说"), Glyph.Hearing, "Ctrl+L", true, () => shell.StartAsync(incoming), true));
             }
         }
@@ -139,7 +139,7 @@ internal sealed class ControlDeck : Border
             var label = incoming.Phase == LanePhase.Connecting ? Localizer.T("取消")
                 : state is LaneState.Finishing ? Localizer.T("正在收尾")
                 : Localizer.T("暂停");
-            adjacent.Add(new DeckLane.Action(label, incoming.Phase == LanePhase.Connecting ? Glyph.Close : Glyph.Pause,
+            buttons.Add(new DeckLane.Action(label, incoming.Phase == LanePhase.Connecting ? Glyph.Close : Glyph.Pause,
                 "Ctrl+L", false, () => shell.ToggleListenAsync(), state is not LaneState.Finishing && !shell.Ending));
         }
         else
@@ -150,12 +150,12 @@ internal sealed class ControlDeck : Border
                 : LaneStates.IsProblem(state) ? Localizer.T("重试")
                 : state == LaneState.Paused ? Localizer.T("继续听译")
                 : Localizer.T("开始听译");
-            adjacent.Add(new DeckLane.Action(label, LaneStates.IsProblem(state) ? Glyph.Refresh : Glyph.Play, "Ctrl+L", idle, () => shell.ToggleListenAsync(), !shell.Ending && !shell.Quitting));
+            buttons.Add(new DeckLane.Action(label, LaneStates.IsProblem(state) ? Glyph.Refresh : Glyph.Play, "Ctrl+L", idle, () => shell.ToggleListenAsync(), !shell.Ending && !shell.Quitting));
         }
 
         // The level is passed only in the Listening state and is null otherwise.
         listen.Show(new DeckLane.Model(
-            live ? Localizer.T("对方说") : Localizer.T("收听"),
+            inPerson ? Localizer.T("对方说") : Localizer.T("收听"),
             status,
             LaneStates.IsProblem(state),
             elapsed,
@@ -167,7 +167,7 @@ internal sealed class ControlDeck : Border
             Glyph.Hearing,
             state,
             null,
-            adjacent));
+            buttons));
     }
 
     /// <summary>The source the scenario listens to and the word that qualifies it.</summary>
@@ -246,20 +246,20 @@ internal sealed class ControlDeck : Border
             fit = Localizer.T("输出到 {0}", deviceShown);
         }
 
-        var optional = new List<DeckLane.Action>();
+        var buttons = new List<DeckLane.Action>();
         DeckLane.Action? primary = null;
         // Owning the speak lane gives a separate primary mute action, plus an optional action to
         // end or cancel.
         if (owned)
         {
             primary = new DeckLane.Action(Localizer.T("立即静音"), Glyph.Mute, "Ctrl+.", false, () => shell.MuteAsync(), true);
-            optional.Add(new DeckLane.Action(
+            buttons.Add(new DeckLane.Action(
                 outgoing.Phase == LanePhase.Connecting ? Localizer.T("取消") : Localizer.T("结束发言"),
                 Glyph.Stop, "Ctrl+Shift+L", false, () => shell.ToggleSpeakAsync(), true));
         }
         else
         {
-            var incomingLive = incoming.Active || outgoing.Active;
+            var anyActive = incoming.Active || outgoing.Active;
             var label = state switch
             {
                 LaneState.Disconnected => Localizer.T("重新连接"),
@@ -270,11 +270,11 @@ internal sealed class ControlDeck : Border
             };
             // Example: in person with both lanes inactive, startTurn is true and the shortcut is
             // Ctrl+Shift+L. Once either lane is active, the shortcut becomes Ctrl+T.
-            var startTurn = incoming.Phase == LanePhase.Listening || (inPerson && !incomingLive);
-            optional.Add(new DeckLane.Action(
+            var startTurn = incoming.Phase == LanePhase.Listening || (inPerson && !anyActive);
+            buttons.Add(new DeckLane.Action(
                 label,
                 LaneStates.IsProblem(state) ? Glyph.Refresh : Glyph.Microphone,
-                inPerson ? incomingLive ? "Ctrl+T" : "Ctrl+Shift+L" : "Ctrl+Shift+L",
+                inPerson ? anyActive ? "Ctrl+T" : "Ctrl+Shift+L" : "Ctrl+Shift+L",
                 startTurn,
                 () =>
                 {
@@ -305,7 +305,7 @@ internal sealed class ControlDeck : Border
             Glyph.MicOff,
             state,
             primary,
-            optional));
+            buttons));
     }
 
     /// <summary>
@@ -315,9 +315,8 @@ internal sealed class ControlDeck : Border
     /// </summary>
     private void Arrange()
     {
-        // Despite its name, this flag is false only in the Class scenario, where just the listen
-        // lane is placed.
-        var sideBySide = Settings.EffectiveScenario != Scenario.Class;
+        // Both lanes are placed in every scenario but Class, where just the listen lane is.
+        var bothLanes = Settings.EffectiveScenario != Scenario.Class;
         // Width available inside padding and border.
         var width = ActualWidth - Padding.Left - Padding.Right - BorderThickness.Left - BorderThickness.Right;
         if (width <= 0)
@@ -339,7 +338,7 @@ internal sealed class ControlDeck : Border
             // Both lanes get equal star columns, so the wider lane's ideal is doubled. Example:
             // ideals of 300 and 340 need 2 × 340 + 41 = 721, so a width of 700 falls through to
             // the next candidate.
-            var needed = sideBySide
+            var needed = bothLanes
                 ? 2 * Math.Max(listen.Ideal(), speak.Ideal()) + chrome
                 : listen.Ideal();
             if (needed <= width)
@@ -359,7 +358,7 @@ internal sealed class ControlDeck : Border
             listen.Form(chosen.Opening, chosen.Detail);
             speak.Form(chosen.Opening, chosen.Detail);
             layout.ColumnDefinitions.Add(new ColumnDefinition());
-            if (sideBySide)
+            if (bothLanes)
             {
                 // The auto middle column is as wide as the divider, and the two star columns split
                 // the rest equally.
@@ -373,7 +372,7 @@ internal sealed class ControlDeck : Border
             divider.Height = 46;
             divider.Margin = new Thickness(20, 0, 20, 0);
             Place(listen, 0, 0);
-            if (sideBySide)
+            if (bothLanes)
             {
                 Place(divider, 0, 1);
                 Place(speak, 0, 2);
@@ -395,7 +394,7 @@ internal sealed class ControlDeck : Border
         divider.Height = 1;
         divider.Margin = new Thickness(0, 12, 0, 12);
         Place(listen, 0, 0);
-        if (sideBySide)
+        if (bothLanes)
         {
             Place(divider, 1, 0);
             Place(speak, 2, 0);

@@ -280,8 +280,8 @@ internal sealed class ThreadEntry : Grid
 
         // The original always belongs to the speaker's own track; the shown
         // line takes its track from whether it is the translation.
-        Make(original, () => item?.Segment.Original, MeetingTrack.Original, inspect);
-        Make(translation, () => item?.Segment.DisplayLine, null, inspect);
+        MakeInspectable(original, () => item?.Segment.Original, MeetingTrack.Original, inspect);
+        MakeInspectable(translation, () => item?.Segment.DisplayLine, null, inspect);
     }
 
     /// <summary>
@@ -326,19 +326,19 @@ internal sealed class ThreadEntry : Grid
         // Recede runs ahead of the signature check, so fading still follows age when the content
         // is unchanged; for that reason neither age nor following is part of the signature.
         Recede(following);
-        var oStable = s.Original; var tStable = s.Translation; var display = s.DisplayLine;
+        var originalLine = s.Original; var translationLine = s.Translation; var display = s.DisplayLine;
         // The shown line is the original itself while no translation is shown.
-        var sourceSide = display is not null && ReferenceEquals(display, oStable);
+        var sourceSide = display is not null && ReferenceEquals(display, originalLine);
         var completed = display?.IsFinal == true;
         // Every value that shapes this view joins the signature, so an unchanged
         // line skips the rebuild.
         var signature =
-            $"{oStable?.Stable}|{oStable?.Provisional}|" +
-            $"{tStable?.Stable}|{tStable?.Provisional}|" +
+            $"{originalLine?.Stable}|{originalLine?.Provisional}|" +
+            $"{translationLine?.Stable}|{translationLine?.Provisional}|" +
             $"{current}|{first}|{lead}|{showOriginal}|{multiple}|" +
-            $"{oStable?.Speaker ?? tStable?.Speaker}|{streaming}|" +
-            $"{completed}|{oStable?.Interrupted}|{tStable?.Interrupted}|" +
-            $"{traditional}|{oStable?.Language}|{tStable?.Language}|" +
+            $"{originalLine?.Speaker ?? translationLine?.Speaker}|{streaming}|" +
+            $"{completed}|{originalLine?.Interrupted}|{translationLine?.Interrupted}|" +
+            $"{traditional}|{originalLine?.Language}|{translationLine?.Language}|" +
             $"{sourceLanguage}|{target}|{sourceLabel}|{s.Time}|{Theme.Version}";
         // Returning here skips all text and layout work, so any new value that affects the view
         // must join the string or the view goes stale.
@@ -374,7 +374,7 @@ internal sealed class ThreadEntry : Grid
         meta.Inlines.Add(clock);
         // With several speakers the speaker id from the original, or else from the translation, is
         // shown; with no id, or with a single speaker, the source label is used.
-        var speaker = multiple ? (oStable?.Speaker ?? tStable?.Speaker) is { } id
+        var speaker = multiple ? (originalLine?.Speaker ?? translationLine?.Speaker) is { } id
             ? Localizer.T("说话人 {0}", id) : sourceLabel
             : sourceLabel;
         // Appends the original-text marker when the shown line is the original, and the
@@ -387,10 +387,10 @@ internal sealed class ThreadEntry : Grid
 
         // The original shows above the translation when asked for and when it
         // is not already the shown line.
-        var oLanguage = oStable?.LanguageOr(true, sourceLanguage) ?? sourceLanguage;
-        original.Visibility = showOriginal && !sourceSide && oStable?.Text is { Length: > 0 }
+        var oLanguage = originalLine?.LanguageOr(true, sourceLanguage) ?? sourceLanguage;
+        original.Visibility = showOriginal && !sourceSide && originalLine?.Text is { Length: > 0 }
             ? Visibility.Visible : Visibility.Collapsed;
-        original.Text = oStable is null ? "" : ChineseScript.Display(oStable.Text, oLanguage, traditional);
+        original.Text = originalLine is null ? "" : ChineseScript.Display(originalLine.Text, oLanguage, traditional);
         // On the live line the original scales with the lead size, never below 15: lead 35 gives
         // 18.2. Earlier originals are fixed at 14.
         original.FontSize = current ? Math.Max(15, lead * 0.52) : 14;
@@ -402,7 +402,7 @@ internal sealed class ThreadEntry : Grid
 
         // When the shown line is the original, its language also serves as the shown language.
         var tLanguage = sourceSide ? oLanguage
-                        : tStable?.LanguageOr(false, target) ?? target;
+                        : translationLine?.LanguageOr(false, target) ?? target;
         translation.Visibility = display?.Text is { Length: > 0 }
             ? Visibility.Visible : Visibility.Collapsed;
         stable.Text = display is null ? "" : ChineseScript.Display(display.Stable, tLanguage, traditional);
@@ -418,10 +418,10 @@ internal sealed class ThreadEntry : Grid
         // Shows only while the original stands in for a translation that has not arrived: neither
         // side is final, the source language differs from the target, the item is still streaming,
         // and the original was not interrupted.
-        waiting.Visibility = sourceSide && oStable?.IsFinal != true && tStable?.IsFinal != true
-                             && oLanguage != target && streaming && oStable?.Interrupted != true
+        waiting.Visibility = sourceSide && originalLine?.IsFinal != true && translationLine?.IsFinal != true
+                             && oLanguage != target && streaming && originalLine?.Interrupted != true
             ? Visibility.Visible : Visibility.Collapsed;
-        note.Visibility = oStable?.Interrupted == true || tStable?.Interrupted == true
+        note.Visibility = originalLine?.Interrupted == true || translationLine?.Interrupted == true
             ? Visibility.Visible : Visibility.Collapsed;
         // Only the live line is announced, and only once its shown line is final; the signature
         // check keeps an unchanged final line from being announced on every Sync.
@@ -449,7 +449,7 @@ internal sealed class ThreadEntry : Grid
     /// Wires a caption for lookup by mouse and keyboard; the line is read through a delegate each
     /// time an event fires.
     /// </summary>
-    private void Make(TextBlock text, Func<CaptionLine?> line, MeetingTrack? fixedTrack,
+    private void MakeInspectable(TextBlock text, Func<CaptionLine?> line, MeetingTrack? fixedTrack,
                       Action<ConversationItem, CaptionLine?, MeetingTrack> inspect)
     {
         text.Cursor = Cursors.Hand;

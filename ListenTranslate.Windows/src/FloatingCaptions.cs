@@ -532,10 +532,10 @@ sealed class FloatingCaptions : Window
         // Transcript and ticker hide the mode, size, opacity and position controls and show only
         // the appearance button, which offers the same choices as one menu.
         styleButton.Content = StyleGlyph(Settings.OverlayStyle);
-        var inConsole = Settings.OverlayStyle is OverlayStyle.Transcript or OverlayStyle.Ticker;
+        var compact = Settings.OverlayStyle is OverlayStyle.Transcript or OverlayStyle.Ticker;
         foreach (var item in new FrameworkElement[] { mode, smallerButton, largerButton, opacity, positionButton })
-            item.Visibility = inConsole ? Visibility.Collapsed : Visibility.Visible;
-        appearanceButton.Visibility = inConsole ? Visibility.Visible : Visibility.Collapsed;
+            item.Visibility = compact ? Visibility.Collapsed : Visibility.Visible;
+        appearanceButton.Visibility = compact ? Visibility.Visible : Visibility.Collapsed;
     }
 
     // All secondary adjustments live behind one control. Each action is

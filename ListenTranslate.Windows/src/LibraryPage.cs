@@ -180,18 +180,18 @@ internal sealed class LibraryPage : Grid
         reveal = Ui.Button(Localizer.T("在资源管理器中显示"), Reveal, style: "SecondaryButton");
         recycle = Ui.Button(Localizer.T("移到回收站…"), Recycle, style: "DestructiveButton");
 
-        var header2 = new StackPanel();
-        header2.Children.Add(title);
-        header2.Children.Add(Ui.Spaced(metadata, top: 6));
-        header2.Children.Add(warning);
-        header2.Children.Add(Ui.Spaced(Ui.Wrap(export, copy, reveal, recycle), top: 10));
-        header2.Children.Add(Ui.Spaced(tabs, top: 12, bottom: 8));
-        header2.Children.Add(notesBar);
-        DockPanel.SetDock(header2, Dock.Top);
+        var detailHeader = new StackPanel();
+        detailHeader.Children.Add(title);
+        detailHeader.Children.Add(Ui.Spaced(metadata, top: 6));
+        detailHeader.Children.Add(warning);
+        detailHeader.Children.Add(Ui.Spaced(Ui.Wrap(export, copy, reveal, recycle), top: 10));
+        detailHeader.Children.Add(Ui.Spaced(tabs, top: 12, bottom: 8));
+        detailHeader.Children.Add(notesBar);
+        DockPanel.SetDock(detailHeader, Dock.Top);
 
         // The header docks at the top and the document fills the rest; detail and nothing share
         // one Grid cell, and RenderDetail makes exactly one of them visible.
-        detail = new DockPanel { Children = { header2, content } };
+        detail = new DockPanel { Children = { detailHeader, content } };
         nothing = new StackPanel
         {
             HorizontalAlignment = HorizontalAlignment.Center,
@@ -441,9 +441,9 @@ internal sealed class LibraryPage : Grid
             // the bottom is scrolled to the new end, others return to their offset.
             if (restore is { } position) Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Loaded, () =>
             {
-                if (Scroller(content) is not { } heading) return;
-                if (position.Item2) heading.ScrollToEnd();
-                else heading.ScrollToVerticalOffset(position.Item1);
+                if (Scroller(content) is not { } viewer) return;
+                if (position.Item2) viewer.ScrollToEnd();
+                else viewer.ScrollToVerticalOffset(position.Item1);
             });
         }
         finally { syncing = false; }

@@ -116,9 +116,9 @@ sealed class LivePage : Grid
         // its target language on the translation track.
         thread = new((item, line, track) =>
         {
-            var view = item.Mine ? shell.Outgoing.Transcript : shell.Incoming.Transcript;
+            var transcript = item.Mine ? shell.Outgoing.Transcript : shell.Incoming.Transcript;
             string caption = track is MeetingTrack.Original ? item.SourceLanguage : item.TargetLanguage;
-            VocabularySelection selection = VocabularySelection.Capture(view, line, track,
+            VocabularySelection selection = VocabularySelection.Capture(transcript, line, track,
                 item.Mine ? shell.Outgoing.RecordId : shell.Incoming.RecordId, caption, Settings.TraditionalChinese,
                 item.Mine ? "speak" : "listen");
             shell.Vocabulary.Inspect(selection);
@@ -711,11 +711,11 @@ sealed class LivePage : Grid
 
         // The intro pager shows only when nothing is running, no meeting document exists and both
         // lanes' transcripts are empty; any caption switches the surface to the thread.
-        bool pageVisible = !live && document is null
+        bool pagerVisible = !live && document is null
             && incoming.Transcript.Original.Count + incoming.Transcript.Translation.Count == 0
             && outgoing.Transcript.Original.Count + outgoing.Transcript.Translation.Count == 0;
-        pager.Visibility = pageVisible ? Visibility.Visible : Visibility.Collapsed;
-        thread.Visibility = pageVisible ? Visibility.Collapsed : Visibility.Visible;
+        pager.Visibility = pagerVisible ? Visibility.Visible : Visibility.Collapsed;
+        thread.Visibility = pagerVisible ? Visibility.Collapsed : Visibility.Visible;
         // The pager follows CanSwitch, the same rule that gates Pick.
         pager.Locked = !CanSwitch;
         pager.Show((int)scene);
@@ -729,7 +729,7 @@ sealed class LivePage : Grid
         string heading = !string.IsNullOrEmpty(meetingTitle) ? meetingTitle : Settings.SessionTitle;
         title.Text = string.IsNullOrWhiteSpace(heading) ? ScenarioName(scene) : heading;
         if (titleBox.Text != Settings.SessionTitle) titleBox.Text = Settings.SessionTitle;
-        originalToggle.Visibility = copy.Visibility = pageVisible ? Visibility.Collapsed : Visibility.Visible;
+        originalToggle.Visibility = copy.Visibility = pagerVisible ? Visibility.Collapsed : Visibility.Visible;
 
         // A source combo with one or no entries stays disabled, since there is nothing to choose.
         listenSource.IsEnabled = incoming.Active is false && listenSource.Items.Count > 1;

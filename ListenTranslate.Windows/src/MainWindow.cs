@@ -84,8 +84,8 @@ public partial class MainWindow : Window
     /// Lanes that were capturing when sleep, lock or logoff paused them; while not null and both
     /// lanes are idle, a resume banner shows.
     /// </summary>
-    private (bool One, bool Two)? systemPause;
-    private bool exiting, renderQueued, hotkey;
+    private (bool Incoming, bool Outgoing)? systemPause;
+    private bool exiting, renderQueued, hotkeyRegistered;
 
     internal AppSettings Settings { get; }
     internal MeetingService Meetings { get; } = new();
@@ -288,8 +288,8 @@ public partial class MainWindow : Window
     {
         var id = Meetings.Active?.Id;
         if (elapsedRecord != id) { elapsedRecord = id; Elapsed = TimeSpan.Zero; }
-        var now = tick.Elapsed; tick.Restart();
-        if (Incoming.Phase == LanePhase.Listening || Outgoing.Phase == LanePhase.Listening) Elapsed += now;
+        var sinceLast = tick.Elapsed; tick.Restart();
+        if (Incoming.Phase == LanePhase.Listening || Outgoing.Phase == LanePhase.Listening) Elapsed += sinceLast;
     }
 
     /// <summary>
@@ -493,14 +493,14 @@ public partial class MainWindow : Window
 
     /// <summary>
     /// Registers a system-wide Ctrl+Shift+K while the floating captions are locked, so they can be
-    /// unlocked from outside this window. hotkey records whether registration succeeded. With no
-    /// window handle yet, nothing is done.
+    /// unlocked from outside this window. hotkeyRegistered records whether registration
+    /// succeeded. With no window handle yet, nothing is done.
     /// </summary>
     private void SetHotkey(bool on)
     {
         var handle = new WindowInteropHelper(this).Handle;
-        if (handle == IntPtr.Zero || on == hotkey) return;
-        hotkey = on && RegisterHotKey(handle, HotkeyId, ModNoRepeat | ModControl | ModShift, VkK);
+        if (handle == IntPtr.Zero || on == hotkeyRegistered) return;
+        hotkeyRegistered = on && RegisterHotKey(handle, HotkeyId, ModNoRepeat | ModControl | ModShift, VkK);
         if (!on) UnregisterHotKey(handle, HotkeyId);
     }
 
@@ -541,10 +541,10 @@ public partial class MainWindow : Window
         listenItem!.Text = Incoming.Phase == LanePhase.Listening ? Localizer.T("暂停听译") : Incoming.Phase == LanePhase.Connecting ? Localizer.T("取消连接") : Localizer.T("开始听译");
         listenItem.Enabled = Incoming.Phase != LanePhase.Stopping && !Quitting; floatingItem!.Checked = Floating.IsVisible; unlockItem!.Visible = Floating.Locked;
         muteItem!.Enabled = Outgoing.Active;
-        var one = Incoming.State; var two = Outgoing.State;
-        var summary = Localizer.T("听译") + " · " + StatusPill.Label(one) + ((Outgoing.Active || LaneStates.IsProblem(two)) ? " · " + Localizer.T("我说话") + " " + StatusPill.Label(two) : "");
+        var listen = Incoming.State; var speak = Outgoing.State;
+        var summary = Localizer.T("听译") + " · " + StatusPill.Label(listen) + ((Outgoing.Active || LaneStates.IsProblem(speak)) ? " · " + Localizer.T("我说话") + " " + StatusPill.Label(speak) : "");
         tray.Text = summary.Length <= 63 ? summary : summary[..63];
-        tray.Icon = TrayIcons.For(one, two);
+        tray.Icon = TrayIcons.For(listen, speak);
     }
 
     /// <summary>
@@ -618,9 +618,9 @@ public partial class MainWindow : Window
     /// </summary>
     private void PauseForSystem(bool immediate)
     {
-        startGeneration++; var one = Incoming.Capturing; var two = Outgoing.Capturing;
-        if (!one && !two) { Meetings.SaveNow(); return; }
-        systemPause = ((one ? true : systemPause?.One == true), (two ? true : systemPause?.Two == true)); dismissed.Remove("pause");
+        startGeneration++; var incoming = Incoming.Capturing; var outgoing = Outgoing.Capturing;
+        if (!incoming && !outgoing) { Meetings.SaveNow(); return; }
+        systemPause = ((incoming ? true : systemPause?.Incoming == true), (outgoing ? true : systemPause?.Outgoing == true)); dismissed.Remove("pause");
         _ = Incoming.StopAsync(immediate); _ = Outgoing.StopAsync(immediate); Meetings.SaveNow(); RequestRender();
     }
 
@@ -628,11 +628,11 @@ public partial class MainWindow : Window
     /// In face-to-face only the lane of the last turn restarts; otherwise each recorded lane
     /// restarts, incoming first.
     /// </summary>
-    private async Task ResumeAfterPauseAsync((bool One, bool Two) lanes)
+    private async Task ResumeAfterPauseAsync((bool Incoming, bool Outgoing) lanes)
     {
         systemPause = null; RequestRender();
         if (Settings.EffectiveScenario == Scenario.InPerson) await StartAsync(LastTurn == Turn.Mine ? Outgoing : Incoming);
-        else { if (lanes.One) await StartAsync(Incoming); if (lanes.Two) await StartAsync(Outgoing); }
+        else { if (lanes.Incoming) await StartAsync(Incoming); if (lanes.Outgoing) await StartAsync(Outgoing); }
     }
 
     [DllImport("user32.dll")]

@@ -102,8 +102,8 @@ sealed class ScenarioPager : Grid
     /// <summary>
     /// Never below 1, so page math stays finite before layout.
     /// </summary>
-    double Width0 => Math.Max(1, viewport.ActualWidth);
-    double Pitch => Width0 + Gap;
+    double PageWidth => Math.Max(1, viewport.ActualWidth);
+    double Pitch => PageWidth + Gap;
     PageSwipe Rules => new(index, pages.Length, RightToLeft: false, Locked: Locked);
 
     public void HideHint() => hint.Visibility = Visibility.Collapsed;
@@ -162,7 +162,7 @@ sealed class ScenarioPager : Grid
     void Follow(double offset)
     {
         // Any running snap animation is removed so the directly set position takes effect.
-        drag = Rules.Resisted(offset, Width0);
+        drag = Rules.Resisted(offset, PageWidth);
         shift.BeginAnimation(TranslateTransform.XProperty, null);
         shift.X = -index * Pitch + drag;
     }
@@ -170,7 +170,7 @@ sealed class ScenarioPager : Grid
     void Settle(double moved, bool wheel = false)
     {
         // Wheel gestures judge the step against the smaller of the viewport width and a fixed cap.
-        int direction = Rules.Step(moved, wheel ? Math.Min(Width0, 454.54545454545456) : Width0);
+        int direction = Rules.Step(moved, wheel ? Math.Min(PageWidth, 454.54545454545456) : PageWidth);
         drag = 0;
         if (direction != 0) Request(index + direction);
         else Snap(true);
@@ -255,7 +255,7 @@ sealed class ScenarioPager : Grid
             double direction = FlowDirection == FlowDirection.RightToLeft ? -1 : 1;
             wheelRaw += -delta * direction;
             Follow(wheelRaw);
-            if (Math.Abs(wheelRaw) > Width0 * 0.5)
+            if (Math.Abs(wheelRaw) > PageWidth * 0.5)
             {
                 wheelCommitted = true;
                 Settle(wheelRaw);

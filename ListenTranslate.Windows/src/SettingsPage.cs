@@ -41,7 +41,7 @@ namespace ListenTranslate.Windows {
 		/// These hold only newly typed keys. They are cleared after a successful save, and when
 		/// empty the connection tests fall back to the stored key.
 		/// </summary>
-		private readonly PasswordBox key = new() { MinWidth = 260 }, openAIKey = new() { MinWidth = 260 }, notesKey = new() { MinWidth = 260 };
+		private readonly PasswordBox qwenKey = new() { MinWidth = 260 }, openAIKey = new() { MinWidth = 260 }, notesKey = new() { MinWidth = 260 };
 		/// <summary>
 		/// code is limited to 32 characters; the Activate button also needs InviteCode.Normalize to
 		/// accept the text.
@@ -215,7 +215,7 @@ namespace ListenTranslate.Windows {
 			// to Models[0].
 			model.SelectedItem = profile.Model;
 			workspace.Text = profile.Workspace;
-			foreach (var (control, name) in new (Control, string)[] { (provider, Localizer.T("服务商")), (region, Localizer.T("服务地域")), (model, Localizer.T("实时模型")), (key, Localizer.T("百炼 API Key")), (workspace, Localizer.T("业务空间 ID（可选）")), (openAIKey, "OpenAI API Key"), (openAIModel, Localizer.T("实时模型")) }) {
+			foreach (var (control, name) in new (Control, string)[] { (provider, Localizer.T("服务商")), (region, Localizer.T("服务地域")), (model, Localizer.T("实时模型")), (qwenKey, Localizer.T("百炼 API Key")), (workspace, Localizer.T("业务空间 ID（可选）")), (openAIKey, "OpenAI API Key"), (openAIModel, Localizer.T("实时模型")) }) {
 				AutomationProperties.SetName(control, name);
 				control.MinWidth = 260;
 				control.MaxWidth = 320;
@@ -226,7 +226,7 @@ namespace ListenTranslate.Windows {
 			// A forced refresh bypasses the staleness check that RefreshCatalog(false) relies on.
 			refresh = Ui.IconButton(Glyph.Refresh, Localizer.T("从 OpenAI 刷新模型列表"), () => RefreshCatalog(true));
 			regionRow = Row(Localizer.T("服务地域"), region, Localizer.T("需与 API Key 的地域一致。"));
-			qwenKeyRow = Row(Localizer.T("百炼 API Key"), key, null, qwenKeyHint);
+			qwenKeyRow = Row(Localizer.T("百炼 API Key"), qwenKey, null, qwenKeyHint);
 			modelRow = Row(Localizer.T("实时模型"), model, null, modelHelp);
 			workspaceRow = Row(Localizer.T("业务空间 ID（可选）"), workspace);
 			qwenGuideRow = Row(Localizer.T("如何创建 API Key ↗"), Ui.Button(Localizer.T("打开"), () => Ui.Open("https://help.aliyun.com/zh/model-studio/get-api-key"), "PlainButton"));
@@ -410,7 +410,7 @@ namespace ListenTranslate.Windows {
 				element.Margin = new Thickness(0, 4, 0, 0);
 				// Buttons passed as extras are left-aligned so they keep their natural width
 				// instead of stretching across the label column.
-				if (element is Button alone) alone.HorizontalAlignment = HorizontalAlignment.Left;
+				if (element is Button button) button.HorizontalAlignment = HorizontalAlignment.Left;
 				text.Children.Add(element);
 			}
 			control.VerticalAlignment = VerticalAlignment.Center;
@@ -432,7 +432,7 @@ namespace ListenTranslate.Windows {
 			if (sections.TryGetValue(section, out var header)) Dispatcher.BeginInvoke(new Action(() => header.BringIntoView(new Rect(0, 0, 1, 400))));
 			// For api this focuses the key box of the selected provider; for activation it focuses
 			// the code box only while the entry row is visible.
-			var focus = section switch { "api" => provider.SelectedIndex == 1 ? (Control)openAIKey : key, "activation" => entryRow.Visibility == Visibility.Visible ? code : null, _ => null };
+			var focus = section switch { "api" => provider.SelectedIndex == 1 ? (Control)openAIKey : qwenKey, "activation" => entryRow.Visibility == Visibility.Visible ? code : null, _ => null };
 			// Focus is queued at Loaded priority so it runs after pending layout.
 			if (focus != null) Dispatcher.BeginInvoke(new Func<bool>(() => focus.Focus()), System.Windows.Threading.DispatcherPriority.Loaded);
 		}
@@ -490,12 +490,12 @@ namespace ListenTranslate.Windows {
 			// The footer explains the selected OpenAI model as either a dedicated translation
 			// model or a general realtime model.
 			var translation = OpenAIModels.IsTranslation(SelectedOpenAIModel);
-			var model = translation
+			var modelNote = translation
 				? Localizer.T("专用同传模型：自动识别说话语言，可译成 13 种语言，按音频时长计费；不支持术语表、我的音色和说话人编号。")
 				: Localizer.T("通用实时模型：用提示词让模型同传，按 token 计费；术语表以提示词提供，不支持我的音色和说话人编号。");
 			// A space is added between the two sentences only when the first does not end with a
 			// full-width full stop.
-			apiGroup.Footer!.Text = openAI ? model + (model.EndsWith('。') ? "" : " ") + Localizer.T("实验性：尚未在真实 OpenAI 服务上验证。") : Localizer.T("密钥使用 Windows 当前用户加密保存在本机。Mac 钥匙串不会随 EXE 复制，需要在这台电脑填写一次。用量由阿里云按量计费。");
+			apiGroup.Footer!.Text = openAI ? modelNote + (modelNote.EndsWith('。') ? "" : " ") + Localizer.T("实验性：尚未在真实 OpenAI 服务上验证。") : Localizer.T("密钥使用 Windows 当前用户加密保存在本机。Mac 钥匙串不会随 EXE 复制，需要在这台电脑填写一次。用量由阿里云按量计费。");
 			// Rows were just shown or hidden, so the dividers are recomputed.
 			Separate(apiGroup.List);
 			ShowNotes();
@@ -558,14 +558,14 @@ namespace ListenTranslate.Windows {
 			// Prefers a typed OpenAI key, then a typed notes key when the notes service is OpenAI,
 			// then the stored OpenAI key. Keys are trimmed and empty ones skipped.
 			var pending = new[] { openAIKey.Password, notesService.SelectedIndex == 1 ? notesKey.Password : "" }.Select(x => x.Trim()).FirstOrDefault(x => x.Length > 0);
-			var existing = pending ?? Settings.SavedKey(AppSettings.OpenAIKeyFile);
+			var apiKey = pending ?? Settings.SavedKey(AppSettings.OpenAIKeyFile);
 			// A non-forced call refreshes only when stale; neither call is awaited, and results
 			// arrive through Catalog.Changed.
 			if (!force) {
-				Catalog.RefreshIfStaleAsync(existing);
+				Catalog.RefreshIfStaleAsync(apiKey);
 				return;
 			}
-			Catalog.RefreshAsync(existing);
+			Catalog.RefreshAsync(apiKey);
 		}
 		private void Suggest() {
 			var menu = new ContextMenu { PlacementTarget = suggest, Placement = System.Windows.Controls.Primitives.PlacementMode.Bottom };
@@ -612,7 +612,7 @@ namespace ListenTranslate.Windows {
 				// An invalid language setup throws here, and the outer catch shows the message
 				// without saving anything.
 				profile.ValidateLanguages();
-				var liveBox = profile.LiveProvider == LiveProvider.OpenAI ? openAIKey : key;
+				var liveBox = profile.LiveProvider == LiveProvider.OpenAI ? openAIKey : qwenKey;
 				var separate = AppSettings.NotesKeyFile(profile) != AppSettings.LiveKeyFile(profile);
 				// True only when a typed OpenAI key is about to be stored, either as the live key
 				// or as the separate notes key; that forces a catalog reload after saving.
@@ -630,7 +630,7 @@ namespace ListenTranslate.Windows {
 				}
 				// After a successful save all key boxes are emptied, so ShowKeys then reports
 				// stored keys.
-				key.Clear(); openAIKey.Clear(); notesKey.Clear();
+				qwenKey.Clear(); openAIKey.Clear(); notesKey.Clear();
 				apiMessage.Text = adjusted ? Localizer.T("已保存。已恢复当前模型支持的语言选项。") : Localizer.T("已保存。");
 				if (newOpenAIKey) RefreshCatalog(true);
 				ShowKeys();
@@ -650,7 +650,7 @@ namespace ListenTranslate.Windows {
 			try {
 				// Tests the unsaved draft, so a connection can be checked before Save.
 				var (profile, _) = Draft();
-				var typed = (profile.LiveProvider == LiveProvider.OpenAI ? openAIKey : key).Password.Trim();
+				var typed = (profile.LiveProvider == LiveProvider.OpenAI ? openAIKey : qwenKey).Password.Trim();
 				// A typed key is used first, otherwise the stored key for the draft's live key
 				// file.
 				await client.ConnectAsync(profile, typed.Length > 0 ? typed : Settings.SavedKey(AppSettings.LiveKeyFile(profile)), outgoing: false, ownVoice: false);
@@ -672,7 +672,7 @@ namespace ListenTranslate.Windows {
 				var saved = Settings.SavedKey(AppSettings.NotesKeyFile(profile));
 				// Uses the notes box when notes have their own key file, otherwise the live
 				// provider's box, matching the box SaveApi would store.
-				var typed = (AppSettings.LiveKeyFile(profile) != AppSettings.NotesKeyFile(profile) ? notesKey : profile.LiveProvider == LiveProvider.OpenAI ? openAIKey : key).Password.Trim();
+				var typed = (AppSettings.LiveKeyFile(profile) != AppSettings.NotesKeyFile(profile) ? notesKey : profile.LiveProvider == LiveProvider.OpenAI ? openAIKey : qwenKey).Password.Trim();
 				using var client = new MinutesClient(profile, typed.Length > 0 ? typed : saved);
 				await client.CheckConnectionAsync();
 				apiMessage.Text = Localizer.T("笔记模型验证成功。只发送了示例文字，没有发送你的历史记录。");

@@ -215,15 +215,15 @@ internal static class Theme
         DwmSetWindowAttribute(handle, ImmersiveDarkMode, ref value, sizeof(int));
         var resources = Application.Current.Resources;
         var prefix = Dark ? "Dark." : "Light.";
-        var waiting = (Color)resources[prefix + "canvas"]!;
+        var canvas = (Color)resources[prefix + "canvas"]!;
         // The native composition background is set to the canvas colour so the area shown before
         // WPF renders matches the theme.
-        HwndSource.FromHwnd(handle)?.CompositionTarget?.BackgroundColor = waiting;
+        HwndSource.FromHwnd(handle)?.CompositionTarget?.BackgroundColor = canvas;
         window.SetResourceReference(Control.BackgroundProperty, "canvas");
 
         // In high contrast the caption colours are left to the system.
         if (!CaptionColorSupported || SystemParameters.HighContrast) return;
-        var caption = ColorRef(waiting);
+        var caption = ColorRef(canvas);
         var text = ColorRef((Color)resources[prefix + "textPrimary"]!);
         DwmSetWindowAttribute(handle, CaptionColor, ref caption, sizeof(int));
         DwmSetWindowAttribute(handle, TextColor, ref text, sizeof(int));

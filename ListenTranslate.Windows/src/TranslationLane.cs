@@ -129,7 +129,7 @@ public sealed class TranslationLane
 
         // The incoming lane uses the real microphone only when captions are set to microphone
         // input.
-        bool caption = !outgoing && settings.ListenInput == CaptionInput.Microphone;
+        bool micCaptions = !outgoing && settings.ListenInput == CaptionInput.Microphone;
         bool speaker = outgoing && settings.EffectiveScenario == Scenario.InPerson;
         if (string.IsNullOrWhiteSpace(settings.LiveKey))
             return Refuse(settings.Configuration.LiveProvider == LiveProvider.OpenAI
@@ -141,13 +141,13 @@ public sealed class TranslationLane
             return Refuse(Localizer.T("请在设置中选择真实麦克风和虚拟译音输出。"), LaneProblem.Device);
         if (speaker && settings.InPersonOutputId.Length == 0)
             return Refuse(Localizer.T("请在设置中选择面对面时播放译音的扬声器或耳机。"), LaneProblem.Device);
-        if (caption && settings.MicrophoneId.Length == 0)
+        if (micCaptions && settings.MicrophoneId.Length == 0)
             return Refuse(Localizer.T("请在设置中选择课堂或现场使用的真实麦克风。"), LaneProblem.Device);
 
         var partner = Partner;
         // A busy microphone sets only a Notice: Phase, Error and Problem are left unchanged, so
         // the lane simply stays as it was.
-        if (partner is not null && TurnTaking.MicrophoneBusy(outgoing || caption, partner.Capturing, partner.UsesMicrophone))
+        if (partner is not null && TurnTaking.MicrophoneBusy(outgoing || micCaptions, partner.Capturing, partner.UsesMicrophone))
         {
             Notice = outgoing
                 ? Localizer.T("现场收音正在使用麦克风，请先暂停收音。")
@@ -158,7 +158,7 @@ public sealed class TranslationLane
 
         // Clears the previous session's outcome before anything can fail again.
         Error = null; Notice = null; Problem = null; failed = false;
-        micStream = caption;
+        micStream = micCaptions;
         speakerRoute = speaker;
         quietUntil = 0;
         // A new id makes late callbacks from any earlier session no-ops.
@@ -171,7 +171,7 @@ public sealed class TranslationLane
         Transcript.Begin(record ?? streamId, outgoing ? c.SpeechLanguage : c.CaptionLanguage, outgoing ? c.OutgoingSource : c.IncomingSource);
         Phase = LanePhase.Connecting; Changed?.Invoke();
         // Kept so StopCore can wait for an interrupted start before releasing devices.
-        return startTask = StartCore(streamId, caption, startup.Token);
+        return startTask = StartCore(streamId, micCaptions, startup.Token);
     }
 
     /// <summary>
@@ -214,7 +214,7 @@ public sealed class TranslationLane
             {
                 if (id != streamId)
                     return;
-                int local = Transcript.Revision;
+                int revisionBefore = Transcript.Revision;
                 if (ResponseOutcome.IsInterrupted(message))
                 {
                     Transcript.InterruptResponse(message);
@@ -235,12 +235,12 @@ public sealed class TranslationLane
                         meetings.Record(u.Line, channel, u.Track, id, language, ChineseScript.Display(u.Line.Text, language, traditional));
                     }
                     if (update is { } one) Record(one);
-                    else if (Transcript.Revision != local && !ResponseOutcome.IsInterrupted(message))
+                    else if (Transcript.Revision != revisionBefore && !ResponseOutcome.IsInterrupted(message))
                         foreach (var u in Transcript.CurrentLines) Record(u);
                 }
                 // Every revision refreshes the live text; an interrupted
                 // response adds no blank paragraph.
-                if (Transcript.Revision != local)
+                if (Transcript.Revision != revisionBefore)
                     Changed?.Invoke();
                 // Only the outgoing lane plays audio. A delta that is not valid base64 fails the
                 // whole session instead of being skipped.

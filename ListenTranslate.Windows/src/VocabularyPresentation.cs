@@ -46,16 +46,16 @@ static class VocabularyPresentation
             target.Children.Add(Ui.Wrap(Ui.Text(L("正在解析…", "Explaining…"), "type.callout"), Ui.Button(L("取消", "Cancel"), () => store.Cancel(entry.Id), "SecondaryButton")));
         if (store.Error(entry.Id) is { } error)
             target.Children.Add(Ui.Ink(Ui.Text(error, "type.callout"), "danger"));
-        if (entry.Explanation is { } value)
+        if (entry.Explanation is { } explanation)
         {
-            Section(L("语境中的意思", "Meaning in this context"), value.Meaning);
+            Section(L("语境中的意思", "Meaning in this context"), explanation.Meaning);
             // The label depends on the pronunciation system. For example, "jyutping" gives
             // Jyutping and "ipa" gives IPA. Any other value gets the generic Pronunciation label.
-            if (value.Pronunciation is { } pronunciation)
+            if (explanation.Pronunciation is { } pronunciation)
                 Section(pronunciation.System == "jyutping" ? L("粤拼", "Jyutping") : pronunciation.System == "ipa" ? L("国际音标", "IPA") : L("读音", "Pronunciation"), pronunciation.Text);
-            if (!string.IsNullOrWhiteSpace(value.Usage))
-                Section(L("用法", "Usage"), value.Usage);
-            foreach (var example in value.Examples)
+            if (!string.IsNullOrWhiteSpace(explanation.Usage))
+                Section(L("用法", "Usage"), explanation.Usage);
+            foreach (var example in explanation.Examples)
                 Section(L("学习例句 · AI 生成", "Learning example · AI-generated"), example.Text + "\n" + example.Translation);
             target.Children.Add(Ui.Spaced(Ui.Text(L("AI 释义与例句仅供学习参考，必要时请核对。", "AI meanings and examples are learning aids. Check them when needed."), "type.caption"), 0, 12, 0, 0));
             // Returning here skips the "no explanation yet" note, which only fits entries without
