@@ -122,11 +122,11 @@ public sealed class MeetingDocument
     /// <summary>
     /// Filled only when the legacy "minutesLanguage" JSON field is read.
     /// </summary>
-    string? legacyMinutes;
+    string? legacySummaryLanguage;
     public string SummaryLanguage
     {
         // An explicit summary language wins, then the mapped legacy value, then "zh".
-        get => summaryLanguage ?? legacyMinutes ?? "zh";
+        get => summaryLanguage ?? legacySummaryLanguage ?? "zh";
         // A blank value resets to null, so the getter falls back again.
         set => summaryLanguage = string.IsNullOrWhiteSpace(value) ? null : value.Trim();
     }
@@ -137,7 +137,7 @@ public sealed class MeetingDocument
         // "chinese" for a Chinese-script language and "english" for anything else.
         get => UiLanguages.IsChineseScript(MinutesLanguage) ? "chinese" : "english";
         // Matching is case-insensitive. Any other value, including null, leaves no legacy setting.
-        init => legacyMinutes = value?.ToLowerInvariant() switch
+        init => legacySummaryLanguage = value?.ToLowerInvariant() switch
         { "english" => "en", "chinese" => "zh", _ => null };
     }
     [JsonIgnore]
@@ -216,8 +216,8 @@ public sealed class MeetingDocument
             && x.Track == MeetingTrack.Translation))
         {
             // Rejoining every segment after the third keeps line ids that themselves contain '/'.
-            var line = string.Join("/", entry.Id.Split('/').Skip(3));
-            if (ResponseOutcome.Affects(line, entry.ResponseID, message)) entry.Interrupted = true;
+            var lineId = string.Join("/", entry.Id.Split('/').Skip(3));
+            if (ResponseOutcome.Affects(lineId, entry.ResponseID, message)) entry.Interrupted = true;
         }
         ContentRevision++;
     }

@@ -165,14 +165,14 @@ public static class ConversationTimeline
             // LanguageOr with original true keeps the line's Language only when Languages.Known
             // accepts it, otherwise it uses the item's SourceLanguage. A missing original also
             // falls back to SourceLanguage.
-            string original = item.Segment.Original?.LanguageOr(true, item.SourceLanguage) ?? item.SourceLanguage;
+            string originalLanguage = item.Segment.Original?.LanguageOr(true, item.SourceLanguage) ?? item.SourceLanguage;
             // The header shows local time as HH:mm:ss, then the side label, then the source and
             // target language names joined by an arrow.
-            List<string> lines = [$"[{item.Segment.Time.ToLocalTime():HH:mm:ss}] {item.SourceLabel} · {Languages.Name(original)} → {Languages.Name(item.TargetLanguage)}"];
+            List<string> lines = [$"[{item.Segment.Time.ToLocalTime():HH:mm:ss}] {item.SourceLabel} · {Languages.Name(originalLanguage)} → {Languages.Name(item.TargetLanguage)}"];
             // The original text is added only when it is non-empty. It is passed to
             // ChineseScript.Display together with its resolved language and the traditional flag.
             if (item.Segment.Original is { Text.Length: > 0 } source)
-                lines.Add(ChineseScript.Display(source.Text, original, traditional));
+                lines.Add(ChineseScript.Display(source.Text, originalLanguage, traditional));
             // The translation is rendered with the item's TargetLanguage, not the translation
             // line's own Language. It is skipped when empty, so an item may show only its header.
             if (item.Segment.Translation is { Text.Length: > 0 } target)

@@ -25,7 +25,7 @@ public sealed class NotesServiceFailure : InvalidOperationException
         try
         {
             using var document = JsonDocument.Parse(body);
-            var text = JsonFields.String(JsonFields.Child(document.RootElement, "error"),
+            var code = JsonFields.String(JsonFields.Child(document.RootElement, "error"),
                 "code") ?? JsonFields.String(document.RootElement, "code");
             return new[]
             {
@@ -34,7 +34,7 @@ public sealed class NotesServiceFailure : InvalidOperationException
                 "AccessDenied", "access_denied", "AllocationQuota.FreeTierOnly",
                 "InvalidApiKey", "invalid_api_key", "ModelNotFound", "model_not_found",
                 "InsufficientBalance", "Arrearage"
-            }.FirstOrDefault(x => x.Equals(text, StringComparison.OrdinalIgnoreCase));
+            }.FirstOrDefault(x => x.Equals(code, StringComparison.OrdinalIgnoreCase));
         }
         catch (JsonException) { return null; }
     }

@@ -22,7 +22,7 @@ public static class OpenAIRealtime
     /// Sample rate declared for both the input and the output PCM format, and the rate that
     /// Resampler produces.
     /// </summary>
-    public const int InputRate = 24000;
+    public const int PcmRate = 24000;
     public const string DefaultNotesModel = "gpt-5-mini";
 
     /// <summary>
@@ -59,11 +59,11 @@ public static class OpenAIRealtime
         if (source != "auto" && source.Length == 2) transcription["language"] = source;
         var audio = new Dictionary<string, object>
         {
-            ["input"] = new Dictionary<string, object> { ["format"] = new { type = "audio/pcm", rate = InputRate }, ["transcription"] = transcription, ["turn_detection"] = new { type = "server_vad", silence_duration_ms = 500, create_response = true, interrupt_response = false } },
+            ["input"] = new Dictionary<string, object> { ["format"] = new { type = "audio/pcm", rate = PcmRate }, ["transcription"] = transcription, ["turn_detection"] = new { type = "server_vad", silence_duration_ms = 500, create_response = true, interrupt_response = false } },
         };
         // Voice output is configured only when audio is requested, and output_modalities then
         // switches from text to audio.
-        if (includeAudio) audio["output"] = new { format = new { type = "audio/pcm", rate = InputRate }, voice = "marin" };
+        if (includeAudio) audio["output"] = new { format = new { type = "audio/pcm", rate = PcmRate }, voice = "marin" };
         return new Dictionary<string, object>
         {
             ["type"] = "session.update",
@@ -99,20 +99,20 @@ public static class OpenAIRealtime
         var usage = type == "response.done" ? JsonFields.Child(JsonFields.Child(message, "response"), "usage") : default;
         // Lists the sides ("input", "output") whose usage has only the singular _token_details
         // key. Those are copied under the plural key so readers see one field name.
-        var fixedUsage = new[] { "input", "output" }.Where(x => !JsonFields.Has(usage, x + "_tokens_details") && JsonFields.Has(usage, x + "_token_details")).ToArray();
+        var sidesToFix = new[] { "input", "output" }.Where(x => !JsonFields.Has(usage, x + "_tokens_details") && JsonFields.Has(usage, x + "_token_details")).ToArray();
         // When neither the name nor the usage changed, the original element is returned without
         // re-serializing.
-        if (normalized == type && fixedUsage.Length == 0) return message;
+        if (normalized == type && sidesToFix.Length == 0) return message;
         var value = Properties(message);
         value["type"] = normalized;
         // Input items drop their item body and link, so they arrive as a bare
         // conversation.item.input marker.
         if (input) { value.Remove("item"); value.Remove("previous_item_id"); }
-        if (fixedUsage.Length > 0)
+        if (sidesToFix.Length > 0)
         {
             var response = Properties(JsonFields.Child(message, "response"));
             var newUsage = Properties(usage);
-            foreach (var name in fixedUsage) newUsage[name + "_tokens_details"] = JsonFields.Child(usage, name + "_token_details");
+            foreach (var name in sidesToFix) newUsage[name + "_tokens_details"] = JsonFields.Child(usage, name + "_token_details");
             response["usage"] = newUsage;
             value["response"] = response;
         }
@@ -307,11 +307,11 @@ public static class OpenAITranslation
             // A digit or a lowercase letter after the period means a decimal or an abbreviation
             // continuing. For example, "3." then "5" does not end.
             if (following != null && (Rune.GetNumericValue(First(following)) != -1 || Rune.IsLower(First(following)))) return false;
-            // Splitting with a null separator splits on whitespace, so tag is the last word
+            // Splitting with a null separator splits on whitespace, so lastWord is the last word
             // without its period. "Dr." and single letters such as "A." do not end a sentence, but
             // "Hello." followed by " World" does.
-            var tag = trimmed[..^1].Split((char[])null!, StringSplitOptions.RemoveEmptyEntries).LastOrDefault() ?? "";
-            return new StringInfo(tag).LengthInTextElements > 1 && !abbreviations.Contains(tag);
+            var lastWord = trimmed[..^1].Split((char[])null!, StringSplitOptions.RemoveEmptyEntries).LastOrDefault() ?? "";
+            return new StringInfo(lastWord).LengthInTextElements > 1 && !abbreviations.Contains(lastWord);
         }
 
         /// <summary>

@@ -95,7 +95,7 @@ public sealed class RealtimeClient : IDisposable
 
     public async Task ConnectAsync(TranslationConfiguration config, string apiKey, bool outgoing, bool ownVoice, CancellationToken token = default, IReadOnlyDictionary<string, string>? glossary = null, bool speakerDetection = false)
     {
-        config.ValidateLanguages();
+        config.Validate();
         if (string.IsNullOrWhiteSpace(apiKey)) throw new InvalidOperationException(Localizer.T("请先在设置中填写百炼 API Key。"));
         key = apiKey;
         openAI = config.LiveProvider == LiveProvider.OpenAI;
@@ -292,7 +292,7 @@ public sealed class RealtimeClient : IDisposable
                 using var document = JsonDocument.Parse(raw);
                 if (translation)
                 {
-                    if (await Translate(document.RootElement, outgoing ? config.SpeechLanguage : config.CaptionLanguage)) return;
+                    if (await HandleTranslationMessage(document.RootElement, outgoing ? config.SpeechLanguage : config.CaptionLanguage)) return;
                     continue;
                 }
                 // OpenAI messages are normalized so the type checks below work for both services.
@@ -355,7 +355,7 @@ public sealed class RealtimeClient : IDisposable
     /// <summary>
     /// Returns true only when the session has closed, which ends ReadLoop.
     /// </summary>
-    private async Task<bool> Translate(JsonElement message, string target)
+    private async Task<bool> HandleTranslationMessage(JsonElement message, string target)
     {
         var type = JsonFields.String(message, "type");
         if (type == "error" || JsonFields.Has(message, "code"))
@@ -432,8 +432,8 @@ public sealed class RealtimeClient : IDisposable
         if (code is not ("input_audio_buffer_commit_empty" or "conversation_already_has_active_response")) return false;
         // With a response still active, or with already_has_active_response, the phase becomes
         // WaitingForReply, so Track completes on the next response.done that leaves none active.
-        bool ready; lock (stateLock) { ready = code == "input_audio_buffer_commit_empty" && activeResponses == 0; if (!ready) openAIFinish = OpenAIFinish.WaitingForReply; }
-        if (ready) CompleteAfterLateTranscripts();
+        bool completeNow; lock (stateLock) { completeNow = code == "input_audio_buffer_commit_empty" && activeResponses == 0; if (!completeNow) openAIFinish = OpenAIFinish.WaitingForReply; }
+        if (completeNow) CompleteAfterLateTranscripts();
         return true;
     }
 

@@ -210,8 +210,8 @@ public sealed class Transcript
         }
         if (originalOfTranslation.ContainsKey((stream, id))) return;
         var claimed = originalOfTranslation.Where(x => x.Key.Stream == stream).Select(x => x.Value).ToHashSet();
-        var lastOriginal = Original.FindLastIndex(x => x.Stream == stream && claimed.Contains(x.Id)) + 1;
-        if (Original.Skip(lastOriginal).FirstOrDefault(x => x.Stream == stream && !claimed.Contains(x.Id)) is { } pending)
+        var afterLastClaimed = Original.FindLastIndex(x => x.Stream == stream && claimed.Contains(x.Id)) + 1;
+        if (Original.Skip(afterLastClaimed).FirstOrDefault(x => x.Stream == stream && !claimed.Contains(x.Id)) is { } pending)
             originalOfTranslation[(stream, id)] = pending.Id;
     }
 
@@ -224,13 +224,13 @@ public sealed class Transcript
     {
         get
         {
-            var original = Original.Select(x => (x.Stream, x.Id)).ToHashSet();
+            var originalKeys = Original.Select(x => (x.Stream, x.Id)).ToHashSet();
             var byOriginal = new Dictionary<(int Stream, string Id), CaptionLine>();
             var unpaired = new List<CaptionLine>();
             foreach (var translation in Translation)
             {
                 if (!originalOfTranslation.TryGetValue((translation.Stream, translation.Id), out var id) ||
-                    !original.Contains((translation.Stream, id)) || !byOriginal.TryAdd((translation.Stream, id), translation))
+                    !originalKeys.Contains((translation.Stream, id)) || !byOriginal.TryAdd((translation.Stream, id), translation))
                     unpaired.Add(translation);
             }
             var list = Original.Select(x => new TranscriptSegment(x.Id, x, byOriginal.GetValueOrDefault((x.Stream, x.Id),

@@ -1,6 +1,6 @@
 /*
  * Holds live translation settings as an immutable record and turns them into service addresses and
- * a realtime session setup message. ValidateLanguages checks the notes settings first. It then
+ * a realtime session setup message. Validate checks the notes settings first. It then
  * resolves the live endpoint, which for the default provider rejects an unknown model, an
  * undefined region or a malformed workspace. Last, it checks the caption, speech and source
  * languages against choice lists that depend on the provider and model. SessionUpdate runs that
@@ -55,7 +55,7 @@ public sealed record TranslationConfiguration
     public string NotesModel { get; init; } = "";
     /// <summary>
     /// For OpenAI a blank NotesModel becomes a fixed default, and any other value is trimmed. For
-    /// Compatible the trimmed value may be empty, which ValidateLanguages rejects. Every other
+    /// Compatible the trimmed value may be empty, which Validate rejects. Every other
     /// provider uses EffectiveSummaryModel.
     /// </summary>
     [JsonIgnore]
@@ -69,7 +69,7 @@ public sealed record TranslationConfiguration
     /// Throws on the first problem found. The notes check runs first, then the live endpoint, and
     /// the language checks last, so a bad host setting is reported before any language mismatch.
     /// </summary>
-    public void ValidateLanguages()
+    public void Validate()
     {
         if (NotesProvider == NotesProvider.Compatible)
         {
@@ -198,7 +198,7 @@ public sealed record TranslationConfiguration
     public Dictionary<string, object?> SessionUpdate(JsonElement created, bool outgoing, bool ownVoice, IReadOnlyDictionary<string, string>? glossary = null, bool speakerDetection = false)
     {
         // Throws before any payload is built if the settings would be refused.
-        ValidateLanguages();
+        Validate();
         var cloneVoice = outgoing && ownVoice;
         // The qwen3.5 model does not match, because its name continues "qwen3.5-" rather than
         // "qwen3-".

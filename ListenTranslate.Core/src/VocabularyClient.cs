@@ -171,8 +171,8 @@ public sealed class VocabularyClient : IDisposable
     {
         try
         {
-            using var response = JsonDocument.Parse(data);
-            var choices = JsonFields.Child(response.RootElement, "choices");
+            using var document = JsonDocument.Parse(data);
+            var choices = JsonFields.Child(document.RootElement, "choices");
             if (choices.ValueKind != JsonValueKind.Array ||
                 choices.GetArrayLength() == 0 ||
                 JsonFields.String(choices[0], "finish_reason") != "stop")

@@ -133,7 +133,7 @@ public sealed class AppSettings : SessionPreferences
         try
         {
             if (settings.Configuration is null) throw new InvalidOperationException();
-            settings.Configuration.ValidateLanguages();
+            settings.Configuration.Validate();
         }
         catch
         {
@@ -158,7 +158,7 @@ public sealed class AppSettings : SessionPreferences
     {
         // Validate the configuration first so that no provider key is written
         // before endpoint validation succeeds.
-        _ = Configuration.Endpoint(false); Configuration.ValidateLanguages();
+        _ = Configuration.Endpoint(false); Configuration.Validate();
         Directory.CreateDirectory(Folder);
         foreach (var (file, key) in new[] { (LiveKeyFile(Configuration), liveKey), (NotesKeyFile(Configuration), notesKey) })
             if (!string.IsNullOrWhiteSpace(key))

@@ -395,7 +395,7 @@ sealed class LivePage : Grid
         TranslationConfiguration next = edit(Settings.Configuration);
         try
         {
-            next.ValidateLanguages();
+            next.Validate();
             Settings.Configuration = next;
             _ = shell.SavePreferences();
         }

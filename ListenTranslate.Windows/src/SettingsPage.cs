@@ -611,7 +611,7 @@ namespace ListenTranslate.Windows {
 				var (profile, adjusted) = Draft();
 				// An invalid language setup throws here, and the outer catch shows the message
 				// without saving anything.
-				profile.ValidateLanguages();
+				profile.Validate();
 				var liveBox = profile.LiveProvider == LiveProvider.OpenAI ? openAIKey : qwenKey;
 				var separate = AppSettings.NotesKeyFile(profile) != AppSettings.LiveKeyFile(profile);
 				// True only when a typed OpenAI key is about to be stored, either as the live key
