@@ -216,7 +216,7 @@ internal sealed class ControlDeck : Border
         var outputName = scenario == Scenario.OnlineMeeting
             ? choices?.Virtual.Find(x => x.Id == Settings.OutputId)?.Name
             : choices?.Speakers.Find(x => x.Id == Settings.InPersonOutputId)?.Name;
-        var direction = Languages.Name(Settings.Configuration.SpeechLanguage);
+        var speechLanguage = Languages.Name(Settings.Configuration.SpeechLanguage);
         var deviceShown = outputName ?? "—";
 
         string detail;
@@ -232,17 +232,17 @@ internal sealed class ControlDeck : Border
         }
         else if (owned && outgoing.OutputDelay > 0)
         {
-            detail = Localizer.T("正在输出{0}译音到 {1}", direction, deviceShown);
+            detail = Localizer.T("正在输出{0}译音到 {1}", speechLanguage, deviceShown);
             fit = Localizer.T("正在输出到 {0}", deviceShown);
         }
         else if (owned)
         {
-            detail = Localizer.T("等你开口 · 译成{0} · 输出到 {1}", direction, deviceShown);
+            detail = Localizer.T("等你开口 · 译成{0} · 输出到 {1}", speechLanguage, deviceShown);
             fit = Localizer.T("等你开口 · 输出到 {0}", deviceShown);
         }
         else
         {
-            detail = Localizer.T("译成{0} · 输出到 {1}", direction, deviceShown);
+            detail = Localizer.T("译成{0} · 输出到 {1}", speechLanguage, deviceShown);
             fit = Localizer.T("输出到 {0}", deviceShown);
         }
 
